@@ -33,8 +33,8 @@ internal partial class Program
         Dictionary<int, int> communeByVillageId = new();
         foreach (var villageRow in villageRows)
         {
-            int? villageRowId = ToNullableInt((object)villageRow.Id);
-            int? villageRowCommuneId = ToNullableInt((object)villageRow.CommuneId);
+            int? villageRowId = ToNullableInt((object)villageRow.id);
+            int? villageRowCommuneId = ToNullableInt((object)villageRow.communeid);
             if (villageRowId.HasValue && villageRowCommuneId.HasValue)
             {
                 communeByVillageId[villageRowId.Value] = villageRowCommuneId.Value;
@@ -46,8 +46,8 @@ internal partial class Program
         Dictionary<int, int> districtByCommuneId = new();
         foreach (var communeRow in communeRows)
         {
-            int? communeRowId = ToNullableInt((object)communeRow.Id);
-            int? communeRowDistrictId = ToNullableInt((object)communeRow.DistrictId);
+            int? communeRowId = ToNullableInt((object)communeRow.id);
+            int? communeRowDistrictId = ToNullableInt((object)communeRow.districtid);
             if (communeRowId.HasValue && communeRowDistrictId.HasValue)
             {
                 districtByCommuneId[communeRowId.Value] = communeRowDistrictId.Value;
