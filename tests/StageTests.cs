@@ -158,6 +158,7 @@ public class StageTests
         string script = Path.Combine(Path.GetDirectoryName(run.ReportPath)!, "script.sql");
         string log = Path.ChangeExtension(script, ".log");
         await File.WriteAllTextAsync(script, @"CREATE TEMP TABLE t AS SELECT 1 AS a, NULL::text AS b UNION ALL SELECT 2, 'x';
+            SELECT FROM t;
             SELECT a, b FROM t ORDER BY a;
             SELECT count(*) AS n FROM t;");
 
@@ -182,6 +183,10 @@ public class StageTests
         Environment.SetEnvironmentVariable("ConnectionStrings__LegacySqlServer", run.LegacyConnectionString);
         Environment.SetEnvironmentVariable("ConnectionStrings__TargetPostgres", run.TargetConnectionString);
         Environment.SetEnvironmentVariable("InvalidReferenceReportPath", run.ReportPath + ".main");
+        string script = run.ReportPath + ".sql";
+        await File.WriteAllTextAsync(script, "SELECT count(*) AS parcels FROM core.Parcel;");
+        Environment.SetEnvironmentVariable("SqlScriptPath", script);
+        Environment.SetEnvironmentVariable("SqlScriptLogPath", script + ".log");
         try
         {
             await Program.Main();
@@ -192,6 +197,8 @@ public class StageTests
             Environment.SetEnvironmentVariable("ConnectionStrings__LegacySqlServer", null);
             Environment.SetEnvironmentVariable("ConnectionStrings__TargetPostgres", null);
             Environment.SetEnvironmentVariable("InvalidReferenceReportPath", null);
+            Environment.SetEnvironmentVariable("SqlScriptPath", null);
+            Environment.SetEnvironmentVariable("SqlScriptLogPath", null);
         }
 
         Assert.Equal(
@@ -200,5 +207,6 @@ public class StageTests
                 SELECT 'logistics.StagingYard', UpdatedBy FROM logistics.StagingYard
                 UNION ALL SELECT 'core.Parcel', UpdatedBy FROM core.Parcel WHERE StagingYardId = 1 AND FallowReasonId = 1
                 UNION ALL SELECT 'inventory.MaterialIssue', UpdatedBy FROM inventory.MaterialIssue WHERE StagingYardId = 1"));
+        Assert.Equal(new[] { "parcels", "1", "(rows: 1)" }, (await File.ReadAllLinesAsync(script + ".log")).Skip(3).Take(3));
     }
 }
