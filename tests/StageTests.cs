@@ -114,11 +114,12 @@ public class StageTests
             new { ID = 1, HopDongID = 1, TramNongVuID = 3, CanBoNongVuID = 8 },
             new { ID = 2, HopDongID = 1, TramNongVuID = 4, CanBoNongVuID = 9 },
             new { ID = 3, HopDongID = 2, TramNongVuID = 3, CanBoNongVuID = 9 },
-            new { ID = 4, HopDongID = 77, TramNongVuID = 3, CanBoNongVuID = 9 });
+            new { ID = 4, HopDongID = 77, TramNongVuID = 3, CanBoNongVuID = 9 },
+            new { ID = 0, HopDongID = 1, TramNongVuID = 3, CanBoNongVuID = 9 });
 
         var counts = await Program.MigrateParcels(run.Target, run.Legacy, run.Report);
 
-        Assert.Equal((2, 2), counts);
+        Assert.Equal((2, 3), counts);
         Assert.Equal(
             new[] { (1, 1, (int?)3, (int?)null), (2, 1, null, null) },
             await run.Target.QueryAsync<(int, int, int?, int?)>("SELECT Id, ContractId, StationId, ExtensionOfficerId FROM core.Parcel ORDER BY Id"));
@@ -128,6 +129,7 @@ public class StageTests
                 "core.Parcel|1|ExtensionOfficerId|8",
                 "core.Parcel|2|StationId|4",
                 "core.Parcel|3|ContractId|2",
+                "core.Parcel|0|Id|0",
             },
             await run.ReportAsync());
     }
