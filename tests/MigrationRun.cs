@@ -79,7 +79,6 @@ internal sealed class MigrationRun : IAsyncDisposable
         server.Dispose();
         legacyFile.Dispose();
         await Target.DisposeAsync();
-        NpgsqlConnection.ClearAllPools();
         await using var admin = new NpgsqlConnection(AdminConnectionString);
         await admin.ExecuteAsync($"DROP DATABASE IF EXISTS {databaseName} WITH (FORCE)");
     }

@@ -379,21 +379,24 @@ public sealed class TdsServer : IDisposable
     private static byte[] BVarChar(string text) => [(byte)text.Length, .. Encoding.Unicode.GetBytes(text)];
 
     /// <summary>
-    /// Little-endian writer for the tokens of one reply.
+    /// Little-endian writer for the tokens of one reply (BinaryWriter always writes little-endian).
     /// </summary>
     private sealed class TokenWriter
     {
         private readonly MemoryStream stream = new();
+        private readonly BinaryWriter writer;
 
-        public void Byte(byte value) => stream.WriteByte(value);
+        public TokenWriter() => writer = new BinaryWriter(stream);
 
-        public void Bytes(ReadOnlySpan<byte> value) => stream.Write(value);
+        public void Byte(byte value) => writer.Write(value);
 
-        public void UInt16(ushort value) => Span(2, span => BinaryPrimitives.WriteUInt16LittleEndian(span, value));
+        public void Bytes(ReadOnlySpan<byte> value) => writer.Write(value);
 
-        public void UInt32(uint value) => Span(4, span => BinaryPrimitives.WriteUInt32LittleEndian(span, value));
+        public void UInt16(ushort value) => writer.Write(value);
 
-        public void UInt64(ulong value) => Span(8, span => BinaryPrimitives.WriteUInt64LittleEndian(span, value));
+        public void UInt32(uint value) => writer.Write(value);
+
+        public void UInt64(ulong value) => writer.Write(value);
 
         public void EnvChange(byte type, byte[] newValue, byte[] oldValue)
         {
@@ -405,14 +408,5 @@ public sealed class TdsServer : IDisposable
         }
 
         public byte[] ToArray() => stream.ToArray();
-
-        private void Span(int length, SpanAction write)
-        {
-            Span<byte> buffer = stackalloc byte[length];
-            write(buffer);
-            stream.Write(buffer);
-        }
-
-        private delegate void SpanAction(Span<byte> span);
     }
 }
