@@ -192,80 +192,90 @@ internal partial class Program
         // Inserts run in transactions of transportRateBatchSize rows. A failure rolls back only
         // the open batch, and the upsert lets a rerun repeat rows that were already committed.
         var transportRateTransaction = await pgsqlConnection.BeginTransactionAsync();
-        foreach (var transportRate in transportRates)
+        try
         {
-            int? stagingYardId = ToNullableInt((object)transportRate.BaiTapKetID);
-
-            // A yard ID unknown to the legacy yard table is cleared without a report line.
-            if (stagingYardId is not null && !sourceStagingYardIds.Contains(stagingYardId.Value))
+            foreach (var transportRate in transportRates)
             {
-                stagingYardId = null;
+                int? stagingYardId = ToNullableInt((object)transportRate.BaiTapKetID);
+
+                // A yard ID unknown to the legacy yard table is cleared without a report line.
+                if (stagingYardId is not null && !sourceStagingYardIds.Contains(stagingYardId.Value))
+                {
+                    stagingYardId = null;
+                }
+
+                if (stagingYardId is not null && !validStagingYardIds.Contains(stagingYardId.Value))
+                {
+                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportRate", (object)transportRate.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
+                    stagingYardId = null;
+                }
+
+                int? seasonId = ToNullableInt((object)transportRate.VuTrongID);
+
+                if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
+                {
+                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportRate", (object)transportRate.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    seasonId = null;
+                }
+
+                const string query = @"INSERT INTO logistics.TransportRate
+                    (Id, StagingYardId, SeasonId, ApplyBatchNo, EffectiveFrom, BaseRate, MaterialRate, MaterialRateEffectiveFrom, AdjustmentRate, Status, CreatedBy)
+                  VALUES
+                    (@Id, @StagingYardId, @SeasonId, @ApplyBatchNo, @EffectiveFrom, @BaseRate, @MaterialRate, @MaterialRateEffectiveFrom, @AdjustmentRate, @Status, 'DataMigrator-v1')
+                  ON CONFLICT (Id) DO UPDATE SET
+                    StagingYardId = EXCLUDED.StagingYardId,
+                    SeasonId = EXCLUDED.SeasonId,
+                    ApplyBatchNo = EXCLUDED.ApplyBatchNo,
+                    EffectiveFrom = EXCLUDED.EffectiveFrom,
+                    BaseRate = EXCLUDED.BaseRate,
+                    MaterialRate = EXCLUDED.MaterialRate,
+                    MaterialRateEffectiveFrom = EXCLUDED.MaterialRateEffectiveFrom,
+                    AdjustmentRate = EXCLUDED.AdjustmentRate,
+                    Status = EXCLUDED.Status,
+                    UpdatedAt = NOW(),
+                    UpdatedBy = 'DataMigrator-v1';";
+
+                var param = new
+                {
+                    Id = transportRate.ID,
+                    StagingYardId = stagingYardId,
+                    SeasonId = seasonId,
+                    ApplyBatchNo = ToNullableInt((object)transportRate.DotApDung),
+                    EffectiveFrom = transportRate.NgayApDung,
+                    BaseRate = transportRate.DonGia,
+                    MaterialRate = transportRate.DonGiaVanChuyenVatTu,
+                    MaterialRateEffectiveFrom = transportRate.NgayAD_GiaVC_VT,
+                    AdjustmentRate = transportRate.TangGiam,
+                    Status = 1
+                };
+
+                await pgsqlConnection.ExecuteAsync(query, param, transaction: transportRateTransaction);
+                migratedTransportRateCount++;
+                pendingTransportRateBatchCount++;
+
+                // Progress is based on the running total, not the batch counter.
+                if (migratedTransportRateCount % 10000 == 0)
+                {
+                    Console.WriteLine($"  Transport rate progress: {migratedTransportRateCount:N0} rows migrated...");
+                }
+
+                // Commits, then starts a new transaction before the next row. Every ExecuteAsync must
+                // receive the current transaction object.
+                if (pendingTransportRateBatchCount >= transportRateBatchSize)
+                {
+                    await transportRateTransaction.CommitAsync();
+                    await transportRateTransaction.DisposeAsync();
+                    transportRateTransaction = await pgsqlConnection.BeginTransactionAsync();
+                    pendingTransportRateBatchCount = 0;
+                }
             }
-
-            if (stagingYardId is not null && !validStagingYardIds.Contains(stagingYardId.Value))
-            {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportRate", (object)transportRate.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
-                stagingYardId = null;
-            }
-
-            int? seasonId = ToNullableInt((object)transportRate.VuTrongID);
-
-            if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
-            {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportRate", (object)transportRate.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
-                seasonId = null;
-            }
-
-            const string query = @"INSERT INTO logistics.TransportRate
-                (Id, StagingYardId, SeasonId, ApplyBatchNo, EffectiveFrom, BaseRate, MaterialRate, MaterialRateEffectiveFrom, AdjustmentRate, Status, CreatedBy)
-              VALUES
-                (@Id, @StagingYardId, @SeasonId, @ApplyBatchNo, @EffectiveFrom, @BaseRate, @MaterialRate, @MaterialRateEffectiveFrom, @AdjustmentRate, @Status, 'DataMigrator-v1')
-              ON CONFLICT (Id) DO UPDATE SET
-                StagingYardId = EXCLUDED.StagingYardId,
-                SeasonId = EXCLUDED.SeasonId,
-                ApplyBatchNo = EXCLUDED.ApplyBatchNo,
-                EffectiveFrom = EXCLUDED.EffectiveFrom,
-                BaseRate = EXCLUDED.BaseRate,
-                MaterialRate = EXCLUDED.MaterialRate,
-                MaterialRateEffectiveFrom = EXCLUDED.MaterialRateEffectiveFrom,
-                AdjustmentRate = EXCLUDED.AdjustmentRate,
-                Status = EXCLUDED.Status,
-                UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';";
-
-            var param = new
-            {
-                Id = transportRate.ID,
-                StagingYardId = stagingYardId,
-                SeasonId = seasonId,
-                ApplyBatchNo = ToNullableInt((object)transportRate.DotApDung),
-                EffectiveFrom = transportRate.NgayApDung,
-                BaseRate = transportRate.DonGia,
-                MaterialRate = transportRate.DonGiaVanChuyenVatTu,
-                MaterialRateEffectiveFrom = transportRate.NgayAD_GiaVC_VT,
-                AdjustmentRate = transportRate.TangGiam,
-                Status = 1
-            };
-
-            await pgsqlConnection.ExecuteAsync(query, param, transaction: transportRateTransaction);
-            migratedTransportRateCount++;
-            pendingTransportRateBatchCount++;
-
-            // Progress is based on the running total, not the batch counter.
-            if (migratedTransportRateCount % 10000 == 0)
-            {
-                Console.WriteLine($"  Transport rate progress: {migratedTransportRateCount:N0} rows migrated...");
-            }
-
-            // Commits, then starts a new transaction before the next row. Every ExecuteAsync must
-            // receive the current transaction object.
-            if (pendingTransportRateBatchCount >= transportRateBatchSize)
-            {
-                await transportRateTransaction.CommitAsync();
-                await transportRateTransaction.DisposeAsync();
-                transportRateTransaction = await pgsqlConnection.BeginTransactionAsync();
-                pendingTransportRateBatchCount = 0;
-            }
+        }
+        catch
+        {
+            // Disposing the uncommitted transaction rolls back the open batch and frees the
+            // connection before the error goes on.
+            await transportRateTransaction.DisposeAsync();
+            throw;
         }
 
         // Commits the last partial batch, even when it holds no rows.
@@ -630,102 +640,112 @@ internal partial class Program
         int pendingTransportAdvanceBatchCount = 0;
         var transportAdvanceTransaction = await pgsqlConnection.BeginTransactionAsync();
 
-        foreach (var vma in transportAdvances)
+        try
         {
-            int? transportContractId = ToNullableInt((object)vma.HopDongVanChuyenID);
-            // A silent clear for contracts unknown to the source, the same as for vehicles.
-            if (transportContractId is not null && !sourceTransportContractIds.Contains(transportContractId.Value))
+            foreach (var vma in transportAdvances)
             {
-                transportContractId = null;
+                int? transportContractId = ToNullableInt((object)vma.HopDongVanChuyenID);
+                // A silent clear for contracts unknown to the source, the same as for vehicles.
+                if (transportContractId is not null && !sourceTransportContractIds.Contains(transportContractId.Value))
+                {
+                    transportContractId = null;
+                }
+
+                if (transportContractId is not null && !validTransportContractIds.Contains(transportContractId.Value))
+                {
+                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
+                    transportContractId = null;
+                }
+
+                int? vehicleId = ToNullableInt((object)vma.XeID);
+                if (vehicleId is not null && !validVehicleIds.Contains(vehicleId.Value))
+                {
+                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
+                    vehicleId = null;
+                }
+
+                int? transportMaterialId = ToNullableInt((object)vma.VatTuID);
+                if (transportMaterialId is not null && !validTransportMaterialIds.Contains(transportMaterialId.Value))
+                {
+                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "TransportMaterialId", transportMaterialId.Value, "Referenced logistics.TransportMaterial does not exist in target");
+                    transportMaterialId = null;
+                }
+
+                int? seasonId = ToNullableInt((object)vma.VuTrongID);
+                if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
+                {
+                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    seasonId = null;
+                }
+
+                const string query = @"INSERT INTO logistics.TransportAdvance
+                    (Id, TransportContractId, VehicleId, TransportMaterialId, SeasonId, Quantity, UnitPrice, Amount, AdvanceDate, VoucherNo, IsSettled, Description, LegacyInternalLocationId, AmountInWords, Status, CreatedBy)
+                  VALUES
+                    (@Id, @TransportContractId, @VehicleId, @TransportMaterialId, @SeasonId, @Quantity, @UnitPrice, @Amount, @AdvanceDate, @VoucherNo, @IsSettled, @Description, @LegacyInternalLocationId, @AmountInWords, @Status, 'DataMigrator-v1')
+                  ON CONFLICT (Id) DO UPDATE SET
+                    TransportContractId = EXCLUDED.TransportContractId,
+                    VehicleId = EXCLUDED.VehicleId,
+                    TransportMaterialId = EXCLUDED.TransportMaterialId,
+                    SeasonId = EXCLUDED.SeasonId,
+                    Quantity = EXCLUDED.Quantity,
+                    UnitPrice = EXCLUDED.UnitPrice,
+                    Amount = EXCLUDED.Amount,
+                    AdvanceDate = EXCLUDED.AdvanceDate,
+                    VoucherNo = EXCLUDED.VoucherNo,
+                    IsSettled = EXCLUDED.IsSettled,
+                    Description = EXCLUDED.Description,
+                    LegacyInternalLocationId = EXCLUDED.LegacyInternalLocationId,
+                    AmountInWords = EXCLUDED.AmountInWords,
+                    Status = EXCLUDED.Status,
+                    UpdatedAt = NOW(),
+                    UpdatedBy = 'DataMigrator-v1';";
+
+                // A legacy Status of null falls back to 1. Any other value is copied as it is.
+                var param = new
+                {
+                    Id = vma.ID,
+                    TransportContractId = transportContractId,
+                    VehicleId = vehicleId,
+                    TransportMaterialId = transportMaterialId,
+                    SeasonId = seasonId,
+                    Quantity = vma.SoLuong,
+                    UnitPrice = vma.DonGia,
+                    Amount = vma.SoTien,
+                    AdvanceDate = vma.NgayUng,
+                    VoucherNo = vma.SoChungTu,
+                    IsSettled = ToNullableInt((object)vma.DaThanhToan) == 1,
+                    Description = vma.GhiChu,
+                    LegacyInternalLocationId = ToNullableInt((object)vma.NoiTamUngVatTuID),
+                    AmountInWords = vma.BangChu,
+                    Status = ToNullableInt((object)vma.Status) ?? 1
+                };
+
+                await pgsqlConnection.ExecuteAsync(query, param, transaction: transportAdvanceTransaction);
+                migratedTransportAdvanceCount++;
+                pendingTransportAdvanceBatchCount++;
+
+                if (migratedTransportAdvanceCount % 10000 == 0)
+                {
+                    Console.WriteLine($"  Transport advance progress: {migratedTransportAdvanceCount:N0} rows migrated...");
+                }
+
+                // Commits every transportAdvanceBatchSize rows. A rerun after a failure repeats
+                // earlier rows through the upsert.
+                if (pendingTransportAdvanceBatchCount >= transportAdvanceBatchSize)
+                {
+                    await transportAdvanceTransaction.CommitAsync();
+                    await transportAdvanceTransaction.DisposeAsync();
+                    transportAdvanceTransaction = await pgsqlConnection.BeginTransactionAsync();
+                    pendingTransportAdvanceBatchCount = 0;
+                }
             }
-
-            if (transportContractId is not null && !validTransportContractIds.Contains(transportContractId.Value))
-            {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
-                transportContractId = null;
-            }
-
-            int? vehicleId = ToNullableInt((object)vma.XeID);
-            if (vehicleId is not null && !validVehicleIds.Contains(vehicleId.Value))
-            {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
-                vehicleId = null;
-            }
-
-            int? transportMaterialId = ToNullableInt((object)vma.VatTuID);
-            if (transportMaterialId is not null && !validTransportMaterialIds.Contains(transportMaterialId.Value))
-            {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "TransportMaterialId", transportMaterialId.Value, "Referenced logistics.TransportMaterial does not exist in target");
-                transportMaterialId = null;
-            }
-
-            int? seasonId = ToNullableInt((object)vma.VuTrongID);
-            if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
-            {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
-                seasonId = null;
-            }
-
-            const string query = @"INSERT INTO logistics.TransportAdvance
-                (Id, TransportContractId, VehicleId, TransportMaterialId, SeasonId, Quantity, UnitPrice, Amount, AdvanceDate, VoucherNo, IsSettled, Description, LegacyInternalLocationId, AmountInWords, Status, CreatedBy)
-              VALUES
-                (@Id, @TransportContractId, @VehicleId, @TransportMaterialId, @SeasonId, @Quantity, @UnitPrice, @Amount, @AdvanceDate, @VoucherNo, @IsSettled, @Description, @LegacyInternalLocationId, @AmountInWords, @Status, 'DataMigrator-v1')
-              ON CONFLICT (Id) DO UPDATE SET
-                TransportContractId = EXCLUDED.TransportContractId,
-                VehicleId = EXCLUDED.VehicleId,
-                TransportMaterialId = EXCLUDED.TransportMaterialId,
-                SeasonId = EXCLUDED.SeasonId,
-                Quantity = EXCLUDED.Quantity,
-                UnitPrice = EXCLUDED.UnitPrice,
-                Amount = EXCLUDED.Amount,
-                AdvanceDate = EXCLUDED.AdvanceDate,
-                VoucherNo = EXCLUDED.VoucherNo,
-                IsSettled = EXCLUDED.IsSettled,
-                Description = EXCLUDED.Description,
-                LegacyInternalLocationId = EXCLUDED.LegacyInternalLocationId,
-                AmountInWords = EXCLUDED.AmountInWords,
-                Status = EXCLUDED.Status,
-                UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';";
-
-            // A legacy Status of null falls back to 1. Any other value is copied as it is.
-            var param = new
-            {
-                Id = vma.ID,
-                TransportContractId = transportContractId,
-                VehicleId = vehicleId,
-                TransportMaterialId = transportMaterialId,
-                SeasonId = seasonId,
-                Quantity = vma.SoLuong,
-                UnitPrice = vma.DonGia,
-                Amount = vma.SoTien,
-                AdvanceDate = vma.NgayUng,
-                VoucherNo = vma.SoChungTu,
-                IsSettled = ToNullableInt((object)vma.DaThanhToan) == 1,
-                Description = vma.GhiChu,
-                LegacyInternalLocationId = ToNullableInt((object)vma.NoiTamUngVatTuID),
-                AmountInWords = vma.BangChu,
-                Status = ToNullableInt((object)vma.Status) ?? 1
-            };
-
-            await pgsqlConnection.ExecuteAsync(query, param, transaction: transportAdvanceTransaction);
-            migratedTransportAdvanceCount++;
-            pendingTransportAdvanceBatchCount++;
-
-            if (migratedTransportAdvanceCount % 10000 == 0)
-            {
-                Console.WriteLine($"  Transport advance progress: {migratedTransportAdvanceCount:N0} rows migrated...");
-            }
-
-            // Commits every transportAdvanceBatchSize rows. A rerun after a failure repeats
-            // earlier rows through the upsert.
-            if (pendingTransportAdvanceBatchCount >= transportAdvanceBatchSize)
-            {
-                await transportAdvanceTransaction.CommitAsync();
-                await transportAdvanceTransaction.DisposeAsync();
-                transportAdvanceTransaction = await pgsqlConnection.BeginTransactionAsync();
-                pendingTransportAdvanceBatchCount = 0;
-            }
+        }
+        catch
+        {
+            // Disposing the uncommitted transaction rolls back the open batch and frees the
+            // connection before the error goes on.
+            await transportAdvanceTransaction.DisposeAsync();
+            throw;
         }
 
         // Commits the remaining rows.

@@ -176,90 +176,100 @@ internal partial class Program
         // Every insert below passes this transaction. Npgsql rejects a command on a connection
         // with an open transaction unless it is given that transaction.
         NpgsqlTransaction productionPlanDetailTransaction = await pgsqlConnection.BeginTransactionAsync();
-        foreach (var productionPlan in productionPlanDetails)
+        try
         {
-            // Reference columns go through ToReferenceId, while LegacyRegionId below goes through
-            // Toint and is stored without any check.
-            int? seasonId = ToReferenceId(productionPlan.VuTrongID);
-            if (seasonId.HasValue && !sourceSeasonIds.Contains(seasonId.Value))
+            foreach (var productionPlan in productionPlanDetails)
             {
-                seasonId = null;
-            }
-            else if (seasonId.HasValue && !validSeasonIds.Contains(seasonId.Value))
-            {
-                await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
-                seasonId = null;
-            }
+                // Reference columns go through ToReferenceId, while LegacyRegionId below goes through
+                // Toint and is stored without any check.
+                int? seasonId = ToReferenceId(productionPlan.VuTrongID);
+                if (seasonId.HasValue && !sourceSeasonIds.Contains(seasonId.Value))
+                {
+                    seasonId = null;
+                }
+                else if (seasonId.HasValue && !validSeasonIds.Contains(seasonId.Value))
+                {
+                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    seasonId = null;
+                }
 
-            int? productionPlanId = ToReferenceId(productionPlan.KeHoachID);
-            if (productionPlanId.HasValue && !sourceProductionPlanIds.Contains(productionPlanId.Value))
-            {
-                productionPlanId = null;
-            }
-            else if (productionPlanId.HasValue && !validProductionPlanIds.Contains(productionPlanId.Value))
-            {
-                await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "ProductionPlanId", productionPlanId.Value, "Referenced planning.ProductionPlan does not exist in target");
-                productionPlanId = null;
-            }
+                int? productionPlanId = ToReferenceId(productionPlan.KeHoachID);
+                if (productionPlanId.HasValue && !sourceProductionPlanIds.Contains(productionPlanId.Value))
+                {
+                    productionPlanId = null;
+                }
+                else if (productionPlanId.HasValue && !validProductionPlanIds.Contains(productionPlanId.Value))
+                {
+                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "ProductionPlanId", productionPlanId.Value, "Referenced planning.ProductionPlan does not exist in target");
+                    productionPlanId = null;
+                }
 
-            int? extensionOfficerId = ToReferenceId(productionPlan.CBDBID);
-            if (extensionOfficerId.HasValue && !sourceExtensionOfficerIds.Contains(extensionOfficerId.Value))
-            {
-                extensionOfficerId = null;
-            }
-            else if (extensionOfficerId.HasValue && !validExtensionOfficerIds.Contains(extensionOfficerId.Value))
-            {
-                await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
-                extensionOfficerId = null;
-            }
+                int? extensionOfficerId = ToReferenceId(productionPlan.CBDBID);
+                if (extensionOfficerId.HasValue && !sourceExtensionOfficerIds.Contains(extensionOfficerId.Value))
+                {
+                    extensionOfficerId = null;
+                }
+                else if (extensionOfficerId.HasValue && !validExtensionOfficerIds.Contains(extensionOfficerId.Value))
+                {
+                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
+                    extensionOfficerId = null;
+                }
 
-            int? communeId = ToReferenceId(productionPlan.XaID);
-            if (communeId.HasValue && !sourceCommuneIds.Contains(communeId.Value))
-            {
-                communeId = null;
-            }
-            else if (communeId.HasValue && !validCommuneIds.Contains(communeId.Value))
-            {
-                await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "CommuneId", communeId.Value, "Referenced ref.Commune does not exist in target");
-                communeId = null;
-            }
+                int? communeId = ToReferenceId(productionPlan.XaID);
+                if (communeId.HasValue && !sourceCommuneIds.Contains(communeId.Value))
+                {
+                    communeId = null;
+                }
+                else if (communeId.HasValue && !validCommuneIds.Contains(communeId.Value))
+                {
+                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "CommuneId", communeId.Value, "Referenced ref.Commune does not exist in target");
+                    communeId = null;
+                }
 
-            await pgsqlConnection.ExecuteAsync(@"INSERT INTO planning.ProductionPlanDetail
-                (Id, SeasonId, ProductionPlanId, LegacyRegionId, ExtensionOfficerId, CommuneId, TripCount, PlannedQuantity, Status, CreatedBy)
-              VALUES
-                (@Id, @SeasonId, @ProductionPlanId, @LegacyRegionId, @ExtensionOfficerId, @CommuneId, @TripCount, @PlannedQuantity, @Status, 'DataMigrator-v1')
-              ON CONFLICT (Id) DO UPDATE SET
-                SeasonId = EXCLUDED.SeasonId,
-                ProductionPlanId = EXCLUDED.ProductionPlanId,
-                LegacyRegionId = EXCLUDED.LegacyRegionId,
-                ExtensionOfficerId = EXCLUDED.ExtensionOfficerId,
-                CommuneId = EXCLUDED.CommuneId,
-                TripCount = EXCLUDED.TripCount,
-                PlannedQuantity = EXCLUDED.PlannedQuantity,
-                Status = EXCLUDED.Status,
-                UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';", new { Id = productionPlan.ID, SeasonId = seasonId, ProductionPlanId = productionPlanId, LegacyRegionId = Toint(productionPlan.VungNguyenLieuID), ExtensionOfficerId = extensionOfficerId, CommuneId = communeId, TripCount = productionPlan.SoChuyen, PlannedQuantity = productionPlan.SanLuong, Status = 1 }, productionPlanDetailTransaction);
-            migratedProductionPlanDetailCount++;
-            pendingProductionPlanDetailBatchCount++;
+                await pgsqlConnection.ExecuteAsync(@"INSERT INTO planning.ProductionPlanDetail
+                    (Id, SeasonId, ProductionPlanId, LegacyRegionId, ExtensionOfficerId, CommuneId, TripCount, PlannedQuantity, Status, CreatedBy)
+                  VALUES
+                    (@Id, @SeasonId, @ProductionPlanId, @LegacyRegionId, @ExtensionOfficerId, @CommuneId, @TripCount, @PlannedQuantity, @Status, 'DataMigrator-v1')
+                  ON CONFLICT (Id) DO UPDATE SET
+                    SeasonId = EXCLUDED.SeasonId,
+                    ProductionPlanId = EXCLUDED.ProductionPlanId,
+                    LegacyRegionId = EXCLUDED.LegacyRegionId,
+                    ExtensionOfficerId = EXCLUDED.ExtensionOfficerId,
+                    CommuneId = EXCLUDED.CommuneId,
+                    TripCount = EXCLUDED.TripCount,
+                    PlannedQuantity = EXCLUDED.PlannedQuantity,
+                    Status = EXCLUDED.Status,
+                    UpdatedAt = NOW(),
+                    UpdatedBy = 'DataMigrator-v1';", new { Id = productionPlan.ID, SeasonId = seasonId, ProductionPlanId = productionPlanId, LegacyRegionId = Toint(productionPlan.VungNguyenLieuID), ExtensionOfficerId = extensionOfficerId, CommuneId = communeId, TripCount = productionPlan.SoChuyen, PlannedQuantity = productionPlan.SanLuong, Status = 1 }, productionPlanDetailTransaction);
+                migratedProductionPlanDetailCount++;
+                pendingProductionPlanDetailBatchCount++;
 
-            // The cast to decimal does not change the result. With 25,000 rows, progress prints at
-            // 10,000 and 20,000.
-            if ((migratedProductionPlanDetailCount % (decimal)10000) == 0)
-            {
-                Console.WriteLine($"  Production plan detail progress: {migratedProductionPlanDetailCount:N0} rows migrated...");
-            }
+                // The cast to decimal does not change the result. With 25,000 rows, progress prints at
+                // 10,000 and 20,000.
+                if ((migratedProductionPlanDetailCount % (decimal)10000) == 0)
+                {
+                    Console.WriteLine($"  Production plan detail progress: {migratedProductionPlanDetailCount:N0} rows migrated...");
+                }
 
-            // The batch counter is separate from the total. It is reset at every commit, while the
-            // total keeps counting for the progress lines.
-            if (pendingProductionPlanDetailBatchCount >= productionPlanDetailBatchSize)
-            {
-                await productionPlanDetailTransaction.CommitAsync();
-                await productionPlanDetailTransaction.DisposeAsync();
-                // The next batch's transaction is opened at once, so the following insert always
-                // has one to pass.
-                productionPlanDetailTransaction = await pgsqlConnection.BeginTransactionAsync();
-                pendingProductionPlanDetailBatchCount = 0;
+                // The batch counter is separate from the total. It is reset at every commit, while the
+                // total keeps counting for the progress lines.
+                if (pendingProductionPlanDetailBatchCount >= productionPlanDetailBatchSize)
+                {
+                    await productionPlanDetailTransaction.CommitAsync();
+                    await productionPlanDetailTransaction.DisposeAsync();
+                    // The next batch's transaction is opened at once, so the following insert always
+                    // has one to pass.
+                    productionPlanDetailTransaction = await pgsqlConnection.BeginTransactionAsync();
+                    pendingProductionPlanDetailBatchCount = 0;
+                }
             }
+        }
+        catch
+        {
+            // Disposing the uncommitted transaction rolls back the open batch and frees the
+            // connection before the error goes on.
+            await productionPlanDetailTransaction.DisposeAsync();
+            throw;
         }
         // Commits the last partial batch. If the table is empty, this commits a transaction that
         // holds nothing.
@@ -493,87 +503,97 @@ internal partial class Program
         int ccsAnalysisBatchSize = 10000;
         int pendingCcsAnalysisBatchCount = 0;
         NpgsqlTransaction ccsAnalysisTransaction = await pgsqlConnection.BeginTransactionAsync();
-        foreach (var ccsAnalysis in ccsAnalyses)
+        try
         {
-            // Intake references are split into dangling-in-source and missing-in-target, the same
-            // as on the plan details. The season check below logs every miss.
-            int? sugarCaneIntakeId = ToReferenceId(ccsAnalysis.IDMia);
-            if (sugarCaneIntakeId.HasValue && !sourceSugarCaneIntakeIds.Contains(sugarCaneIntakeId.Value))
+            foreach (var ccsAnalysis in ccsAnalyses)
             {
-                sugarCaneIntakeId = null;
-            }
-            else if (sugarCaneIntakeId.HasValue && !validSugarCaneIntakeIds.Contains(sugarCaneIntakeId.Value))
-            {
-                await LogInvalidReferenceAsync(invalidFkWriter, "quality.CcsAnalysis", ccsAnalysis.ID, "SugarCaneIntakeId", sugarCaneIntakeId.Value, "Referenced core.SugarCaneIntake does not exist in target");
-                sugarCaneIntakeId = null;
-            }
+                // Intake references are split into dangling-in-source and missing-in-target, the same
+                // as on the plan details. The season check below logs every miss.
+                int? sugarCaneIntakeId = ToReferenceId(ccsAnalysis.IDMia);
+                if (sugarCaneIntakeId.HasValue && !sourceSugarCaneIntakeIds.Contains(sugarCaneIntakeId.Value))
+                {
+                    sugarCaneIntakeId = null;
+                }
+                else if (sugarCaneIntakeId.HasValue && !validSugarCaneIntakeIds.Contains(sugarCaneIntakeId.Value))
+                {
+                    await LogInvalidReferenceAsync(invalidFkWriter, "quality.CcsAnalysis", ccsAnalysis.ID, "SugarCaneIntakeId", sugarCaneIntakeId.Value, "Referenced core.SugarCaneIntake does not exist in target");
+                    sugarCaneIntakeId = null;
+                }
 
-            int? seasonId = Toint(ccsAnalysis.VuTrongID);
-            if (seasonId.HasValue && !validSeasonIds.Contains(seasonId.Value))
-            {
-                await LogInvalidReferenceAsync(invalidFkWriter, "quality.CcsAnalysis", ccsAnalysis.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
-                seasonId = null;
-            }
+                int? seasonId = Toint(ccsAnalysis.VuTrongID);
+                if (seasonId.HasValue && !validSeasonIds.Contains(seasonId.Value))
+                {
+                    await LogInvalidReferenceAsync(invalidFkWriter, "quality.CcsAnalysis", ccsAnalysis.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    seasonId = null;
+                }
 
-            // Tolong widens the id to long for the insert, while the target id sets on this method
-            // are read as int.
-            await pgsqlConnection.ExecuteAsync(@"INSERT INTO quality.CcsAnalysis
-                (Id, SugarCaneIntakeId, AnalysisCode, CardNo, TrashRatio, Pol, Brix, Ap, GBrix, Purity, Hsdc, Ccs, CValue, PolMeasuredAt, BrixMeasuredAt, SampleDroppedAt, CcsCalculatedAt, AnalystName, IsolationLevel, PolRead, AngleCode, SeasonId, SampleCollectedAt, SampleCollectionCompletedAt, LegacyUserId, LegacyStatus, OriginalBlob, IsFirstPress, HeldAt, ApprovedAt, NotifiedAt, PolA, PolP, PaymentCcs, PaymentBrix, Status, CreatedBy)
-              VALUES
-                (@Id, @SugarCaneIntakeId, @AnalysisCode, @CardNo, @TrashRatio, @Pol, @Brix, @Ap, @GBrix, @Purity, @Hsdc, @Ccs, @CValue, @PolMeasuredAt, @BrixMeasuredAt, @SampleDroppedAt, @CcsCalculatedAt, @AnalystName, @IsolationLevel, @PolRead, @AngleCode, @SeasonId, @SampleCollectedAt, @SampleCollectionCompletedAt, @LegacyUserId, @LegacyStatus, @OriginalBlob, @IsFirstPress, @HeldAt, @ApprovedAt, @NotifiedAt, @PolA, @PolP, @PaymentCcs, @PaymentBrix, @Status, 'DataMigrator-v1')
-              ON CONFLICT (Id) DO UPDATE SET
-                SugarCaneIntakeId = EXCLUDED.SugarCaneIntakeId,
-                AnalysisCode = EXCLUDED.AnalysisCode,
-                CardNo = EXCLUDED.CardNo,
-                TrashRatio = EXCLUDED.TrashRatio,
-                Pol = EXCLUDED.Pol,
-                Brix = EXCLUDED.Brix,
-                Ap = EXCLUDED.Ap,
-                GBrix = EXCLUDED.GBrix,
-                Purity = EXCLUDED.Purity,
-                Hsdc = EXCLUDED.Hsdc,
-                Ccs = EXCLUDED.Ccs,
-                CValue = EXCLUDED.CValue,
-                PolMeasuredAt = EXCLUDED.PolMeasuredAt,
-                BrixMeasuredAt = EXCLUDED.BrixMeasuredAt,
-                SampleDroppedAt = EXCLUDED.SampleDroppedAt,
-                CcsCalculatedAt = EXCLUDED.CcsCalculatedAt,
-                AnalystName = EXCLUDED.AnalystName,
-                IsolationLevel = EXCLUDED.IsolationLevel,
-                PolRead = EXCLUDED.PolRead,
-                AngleCode = EXCLUDED.AngleCode,
-                SeasonId = EXCLUDED.SeasonId,
-                SampleCollectedAt = EXCLUDED.SampleCollectedAt,
-                SampleCollectionCompletedAt = EXCLUDED.SampleCollectionCompletedAt,
-                LegacyUserId = EXCLUDED.LegacyUserId,
-                LegacyStatus = EXCLUDED.LegacyStatus,
-                OriginalBlob = EXCLUDED.OriginalBlob,
-                IsFirstPress = EXCLUDED.IsFirstPress,
-                HeldAt = EXCLUDED.HeldAt,
-                ApprovedAt = EXCLUDED.ApprovedAt,
-                NotifiedAt = EXCLUDED.NotifiedAt,
-                PolA = EXCLUDED.PolA,
-                PolP = EXCLUDED.PolP,
-                PaymentCcs = EXCLUDED.PaymentCcs,
-                PaymentBrix = EXCLUDED.PaymentBrix,
-                Status = EXCLUDED.Status,
-                UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';", new { Id = Tolong(ccsAnalysis.ID) ?? 0L, SugarCaneIntakeId = sugarCaneIntakeId, AnalysisCode = ccsAnalysis.MaSoPhanTichCCS, CardNo = ccsAnalysis.SoThe, TrashRatio = ccsAnalysis.XoMia, Pol = ccsAnalysis.Pol, Brix = ccsAnalysis.Brix, Ap = ccsAnalysis.AP, GBrix = ccsAnalysis.gBrix, Purity = ccsAnalysis.Purity, Hsdc = ccsAnalysis.HSDC, Ccs = ccsAnalysis.CCS, CValue = ccsAnalysis.C, PolMeasuredAt = ccsAnalysis.Gio_Pol, BrixMeasuredAt = ccsAnalysis.Gio_Brix, SampleDroppedAt = ccsAnalysis.NgayGioXuongMau, CcsCalculatedAt = ccsAnalysis.NgayGioCCS, AnalystName = ccsAnalysis.NguoiPhanTich, IsolationLevel = Toint(ccsAnalysis.CachLy), PolRead = ccsAnalysis.PolRead, AngleCode = ccsAnalysis.GocDo, SeasonId = seasonId, SampleCollectedAt = ccsAnalysis.NgayGioLayMau, SampleCollectionCompletedAt = ccsAnalysis.NgayGioKetThucLayMau, LegacyUserId = Toint(ccsAnalysis.UserID), LegacyStatus = Toint(ccsAnalysis.TrangThai), OriginalBlob = ccsAnalysis.Orginal, IsFirstPress = Toint((object)ccsAnalysis.MiaEpDau) == 1, HeldAt = ccsAnalysis.NgayGioGiuLaiCCS, ApprovedAt = ccsAnalysis.NgayGioDuyetCCS, NotifiedAt = ccsAnalysis.NgayGioThongBaoCCS, PolA = ccsAnalysis.PolA, PolP = ccsAnalysis.PolP, PaymentCcs = ccsAnalysis.PolCCS, PaymentBrix = ccsAnalysis.BrixCCS, Status = 1 }, ccsAnalysisTransaction);
-            migratedCcsAnalysisCount++;
-            pendingCcsAnalysisBatchCount++;
+                // Tolong widens the id to long for the insert, while the target id sets on this method
+                // are read as int.
+                await pgsqlConnection.ExecuteAsync(@"INSERT INTO quality.CcsAnalysis
+                    (Id, SugarCaneIntakeId, AnalysisCode, CardNo, TrashRatio, Pol, Brix, Ap, GBrix, Purity, Hsdc, Ccs, CValue, PolMeasuredAt, BrixMeasuredAt, SampleDroppedAt, CcsCalculatedAt, AnalystName, IsolationLevel, PolRead, AngleCode, SeasonId, SampleCollectedAt, SampleCollectionCompletedAt, LegacyUserId, LegacyStatus, OriginalBlob, IsFirstPress, HeldAt, ApprovedAt, NotifiedAt, PolA, PolP, PaymentCcs, PaymentBrix, Status, CreatedBy)
+                  VALUES
+                    (@Id, @SugarCaneIntakeId, @AnalysisCode, @CardNo, @TrashRatio, @Pol, @Brix, @Ap, @GBrix, @Purity, @Hsdc, @Ccs, @CValue, @PolMeasuredAt, @BrixMeasuredAt, @SampleDroppedAt, @CcsCalculatedAt, @AnalystName, @IsolationLevel, @PolRead, @AngleCode, @SeasonId, @SampleCollectedAt, @SampleCollectionCompletedAt, @LegacyUserId, @LegacyStatus, @OriginalBlob, @IsFirstPress, @HeldAt, @ApprovedAt, @NotifiedAt, @PolA, @PolP, @PaymentCcs, @PaymentBrix, @Status, 'DataMigrator-v1')
+                  ON CONFLICT (Id) DO UPDATE SET
+                    SugarCaneIntakeId = EXCLUDED.SugarCaneIntakeId,
+                    AnalysisCode = EXCLUDED.AnalysisCode,
+                    CardNo = EXCLUDED.CardNo,
+                    TrashRatio = EXCLUDED.TrashRatio,
+                    Pol = EXCLUDED.Pol,
+                    Brix = EXCLUDED.Brix,
+                    Ap = EXCLUDED.Ap,
+                    GBrix = EXCLUDED.GBrix,
+                    Purity = EXCLUDED.Purity,
+                    Hsdc = EXCLUDED.Hsdc,
+                    Ccs = EXCLUDED.Ccs,
+                    CValue = EXCLUDED.CValue,
+                    PolMeasuredAt = EXCLUDED.PolMeasuredAt,
+                    BrixMeasuredAt = EXCLUDED.BrixMeasuredAt,
+                    SampleDroppedAt = EXCLUDED.SampleDroppedAt,
+                    CcsCalculatedAt = EXCLUDED.CcsCalculatedAt,
+                    AnalystName = EXCLUDED.AnalystName,
+                    IsolationLevel = EXCLUDED.IsolationLevel,
+                    PolRead = EXCLUDED.PolRead,
+                    AngleCode = EXCLUDED.AngleCode,
+                    SeasonId = EXCLUDED.SeasonId,
+                    SampleCollectedAt = EXCLUDED.SampleCollectedAt,
+                    SampleCollectionCompletedAt = EXCLUDED.SampleCollectionCompletedAt,
+                    LegacyUserId = EXCLUDED.LegacyUserId,
+                    LegacyStatus = EXCLUDED.LegacyStatus,
+                    OriginalBlob = EXCLUDED.OriginalBlob,
+                    IsFirstPress = EXCLUDED.IsFirstPress,
+                    HeldAt = EXCLUDED.HeldAt,
+                    ApprovedAt = EXCLUDED.ApprovedAt,
+                    NotifiedAt = EXCLUDED.NotifiedAt,
+                    PolA = EXCLUDED.PolA,
+                    PolP = EXCLUDED.PolP,
+                    PaymentCcs = EXCLUDED.PaymentCcs,
+                    PaymentBrix = EXCLUDED.PaymentBrix,
+                    Status = EXCLUDED.Status,
+                    UpdatedAt = NOW(),
+                    UpdatedBy = 'DataMigrator-v1';", new { Id = Tolong(ccsAnalysis.ID) ?? 0L, SugarCaneIntakeId = sugarCaneIntakeId, AnalysisCode = ccsAnalysis.MaSoPhanTichCCS, CardNo = ccsAnalysis.SoThe, TrashRatio = ccsAnalysis.XoMia, Pol = ccsAnalysis.Pol, Brix = ccsAnalysis.Brix, Ap = ccsAnalysis.AP, GBrix = ccsAnalysis.gBrix, Purity = ccsAnalysis.Purity, Hsdc = ccsAnalysis.HSDC, Ccs = ccsAnalysis.CCS, CValue = ccsAnalysis.C, PolMeasuredAt = ccsAnalysis.Gio_Pol, BrixMeasuredAt = ccsAnalysis.Gio_Brix, SampleDroppedAt = ccsAnalysis.NgayGioXuongMau, CcsCalculatedAt = ccsAnalysis.NgayGioCCS, AnalystName = ccsAnalysis.NguoiPhanTich, IsolationLevel = Toint(ccsAnalysis.CachLy), PolRead = ccsAnalysis.PolRead, AngleCode = ccsAnalysis.GocDo, SeasonId = seasonId, SampleCollectedAt = ccsAnalysis.NgayGioLayMau, SampleCollectionCompletedAt = ccsAnalysis.NgayGioKetThucLayMau, LegacyUserId = Toint(ccsAnalysis.UserID), LegacyStatus = Toint(ccsAnalysis.TrangThai), OriginalBlob = ccsAnalysis.Orginal, IsFirstPress = Toint((object)ccsAnalysis.MiaEpDau) == 1, HeldAt = ccsAnalysis.NgayGioGiuLaiCCS, ApprovedAt = ccsAnalysis.NgayGioDuyetCCS, NotifiedAt = ccsAnalysis.NgayGioThongBaoCCS, PolA = ccsAnalysis.PolA, PolP = ccsAnalysis.PolP, PaymentCcs = ccsAnalysis.PolCCS, PaymentBrix = ccsAnalysis.BrixCCS, Status = 1 }, ccsAnalysisTransaction);
+                migratedCcsAnalysisCount++;
+                pendingCcsAnalysisBatchCount++;
 
-            if ((migratedCcsAnalysisCount % (decimal)10000) == 0)
-            {
-                Console.WriteLine($"  CCS analysis progress: {migratedCcsAnalysisCount:N0} rows migrated...");
-            }
+                if ((migratedCcsAnalysisCount % (decimal)10000) == 0)
+                {
+                    Console.WriteLine($"  CCS analysis progress: {migratedCcsAnalysisCount:N0} rows migrated...");
+                }
 
-            if (pendingCcsAnalysisBatchCount >= ccsAnalysisBatchSize)
-            {
-                await ccsAnalysisTransaction.CommitAsync();
-                await ccsAnalysisTransaction.DisposeAsync();
-                ccsAnalysisTransaction = await pgsqlConnection.BeginTransactionAsync();
-                pendingCcsAnalysisBatchCount = 0;
+                if (pendingCcsAnalysisBatchCount >= ccsAnalysisBatchSize)
+                {
+                    await ccsAnalysisTransaction.CommitAsync();
+                    await ccsAnalysisTransaction.DisposeAsync();
+                    ccsAnalysisTransaction = await pgsqlConnection.BeginTransactionAsync();
+                    pendingCcsAnalysisBatchCount = 0;
+                }
             }
+        }
+        catch
+        {
+            // Disposing the uncommitted transaction rolls back the open batch and frees the
+            // connection before the error goes on.
+            await ccsAnalysisTransaction.DisposeAsync();
+            throw;
         }
         await ccsAnalysisTransaction.CommitAsync();
         await ccsAnalysisTransaction.DisposeAsync();

@@ -322,169 +322,179 @@ partial class Program
         // on Id, a rerun rewrites those committed rows instead of failing on duplicates.
         var pgTransaction = await pgsqlConnection.BeginTransactionAsync();
 
-        foreach (var row in issues)
+        try
         {
-            // A null ID is valid and kept. Only values missing from ref.ExtensionOfficer are
-            // logged and cleared.
-            int? extensionOfficerId = ToNullableInt((object)row.CanBoNongVuID);
+            foreach (var row in issues)
+            {
+                // A null ID is valid and kept. Only values missing from ref.ExtensionOfficer are
+                // logged and cleared.
+                int? extensionOfficerId = ToNullableInt((object)row.CanBoNongVuID);
             
-            if (extensionOfficerId.HasValue && !existingExtensionOfficerIds.Contains(extensionOfficerId.Value))
-            {
-                await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
-                extensionOfficerId = null;
-            }
-
-            // Checked against legacy tbl_XeVanChuyen first, and cleared without logging when
-            // missing there. Only IDs found in the legacy source but absent from logistics.Vehicle
-            // are logged.
-            int? vehicleId = ToNullableForeignKey((object)row.XeID);
-            if (vehicleId.HasValue && !existingXeIds.Contains(vehicleId.Value))
-            {
-                vehicleId = null;
-            }
-            else if (vehicleId.HasValue && !existingVehicleIds.Contains(vehicleId.Value))
-            {
-                await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
-                vehicleId = null;
-            }
-
-            // legacyMaterialId is stored as LegacyMaterialRefId even when no mapping is found.
-            // Only MaterialId is left null in that case.
-            int? legacyMaterialId = ToNullableInt((object)row.VatTuID);
-            int? materialId = null;
-            if (legacyMaterialId.HasValue)
-            {
-                if (mssqlMaterialToPgIdMap.TryGetValue(legacyMaterialId.Value, out var mappedMaterialId))
+                if (extensionOfficerId.HasValue && !existingExtensionOfficerIds.Contains(extensionOfficerId.Value))
                 {
-                    materialId = mappedMaterialId;
+                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
+                    extensionOfficerId = null;
                 }
-                else
+
+                // Checked against legacy tbl_XeVanChuyen first, and cleared without logging when
+                // missing there. Only IDs found in the legacy source but absent from logistics.Vehicle
+                // are logged.
+                int? vehicleId = ToNullableForeignKey((object)row.XeID);
+                if (vehicleId.HasValue && !existingXeIds.Contains(vehicleId.Value))
                 {
-                    // materialId is already null here; the log records the unresolved legacy
-                    // value.
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "MaterialId", legacyMaterialId.Value, "Referenced inventory.Material does not exist for LegacyInvestmentTypeId");
+                    vehicleId = null;
+                }
+                else if (vehicleId.HasValue && !existingVehicleIds.Contains(vehicleId.Value))
+                {
+                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
+                    vehicleId = null;
+                }
+
+                // legacyMaterialId is stored as LegacyMaterialRefId even when no mapping is found.
+                // Only MaterialId is left null in that case.
+                int? legacyMaterialId = ToNullableInt((object)row.VatTuID);
+                int? materialId = null;
+                if (legacyMaterialId.HasValue)
+                {
+                    if (mssqlMaterialToPgIdMap.TryGetValue(legacyMaterialId.Value, out var mappedMaterialId))
+                    {
+                        materialId = mappedMaterialId;
+                    }
+                    else
+                    {
+                        // materialId is already null here; the log records the unresolved legacy
+                        // value.
+                        await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "MaterialId", legacyMaterialId.Value, "Referenced inventory.Material does not exist for LegacyInvestmentTypeId");
+                    }
+                }
+
+                // Same rule for season: null is kept, and unknown IDs are logged and cleared.
+                int? seasonId = ToNullableInt((object)row.VuTrongID);
+                if (seasonId.HasValue && !existingSeasonIds.Contains(seasonId.Value))
+                {
+                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    seasonId = null;
+                }
+
+                // Same rule for staging yard.
+                int? stagingYardId = ToNullableInt((object)row.BaiTapKetID);
+                if (stagingYardId.HasValue && !existingStagingYardIds.Contains(stagingYardId.Value))
+                {
+                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
+                    stagingYardId = null;
+                }
+
+                // SplitFromIssueId is copied as is and is not checked against any ID set.
+                await pgsqlConnection.ExecuteAsync(@"INSERT INTO inventory.MaterialIssue
+                    (Id, Code, LegacyIssueNo, IssueDate, ExtensionOfficerId, VehicleId, ExternalVehicleNumber, RequestedQuantity, GrossWeight, VehicleWeight, NetWeight, UnitPrice, TotalAmount, TransportUnitPrice, TransportAmount, EntryAt, ExitAt, MaterialId, LegacyMaterialRefId, InvoiceWeight, DeductionPercent, IsWeighted, SeasonId, StagingYardId, SplitFromIssueId, SplitBy, AddedBy, AddedAt, ModifiedBy, ModifiedAt, IncludeTransportCost, ActualWeight, CaneTransportRatePercent, Description, Status, CreatedBy)
+                  VALUES
+                    (@Id, @Code, @LegacyIssueNo, @IssueDate, @ExtensionOfficerId, @VehicleId, @ExternalVehicleNumber, @RequestedQuantity, @GrossWeight, @VehicleWeight, @NetWeight, @UnitPrice, @TotalAmount, @TransportUnitPrice, @TransportAmount, @EntryAt, @ExitAt, @MaterialId, @LegacyMaterialRefId, @InvoiceWeight, @DeductionPercent, @IsWeighted, @SeasonId, @StagingYardId, @SplitFromIssueId, @SplitBy, @AddedBy, @AddedAt, @ModifiedBy, @ModifiedAt, @IncludeTransportCost, @ActualWeight, @CaneTransportRatePercent, @Description, @Status, 'DataMigrator-v1')
+                  ON CONFLICT (Id) DO UPDATE SET
+                    Code = EXCLUDED.Code,
+                    LegacyIssueNo = EXCLUDED.LegacyIssueNo,
+                    IssueDate = EXCLUDED.IssueDate,
+                    ExtensionOfficerId = EXCLUDED.ExtensionOfficerId,
+                    VehicleId = EXCLUDED.VehicleId,
+                    ExternalVehicleNumber = EXCLUDED.ExternalVehicleNumber,
+                    RequestedQuantity = EXCLUDED.RequestedQuantity,
+                    GrossWeight = EXCLUDED.GrossWeight,
+                    VehicleWeight = EXCLUDED.VehicleWeight,
+                    NetWeight = EXCLUDED.NetWeight,
+                    UnitPrice = EXCLUDED.UnitPrice,
+                    TotalAmount = EXCLUDED.TotalAmount,
+                    TransportUnitPrice = EXCLUDED.TransportUnitPrice,
+                    TransportAmount = EXCLUDED.TransportAmount,
+                    EntryAt = EXCLUDED.EntryAt,
+                    ExitAt = EXCLUDED.ExitAt,
+                    MaterialId = EXCLUDED.MaterialId,
+                    LegacyMaterialRefId = EXCLUDED.LegacyMaterialRefId,
+                    InvoiceWeight = EXCLUDED.InvoiceWeight,
+                    DeductionPercent = EXCLUDED.DeductionPercent,
+                    IsWeighted = EXCLUDED.IsWeighted,
+                    SeasonId = EXCLUDED.SeasonId,
+                    StagingYardId = EXCLUDED.StagingYardId,
+                    SplitFromIssueId = EXCLUDED.SplitFromIssueId,
+                    SplitBy = EXCLUDED.SplitBy,
+                    AddedBy = EXCLUDED.AddedBy,
+                    AddedAt = EXCLUDED.AddedAt,
+                    ModifiedBy = EXCLUDED.ModifiedBy,
+                    ModifiedAt = EXCLUDED.ModifiedAt,
+                    IncludeTransportCost = EXCLUDED.IncludeTransportCost,
+                    ActualWeight = EXCLUDED.ActualWeight,
+                    CaneTransportRatePercent = EXCLUDED.CaneTransportRatePercent,
+                    Description = EXCLUDED.Description,
+                    Status = EXCLUDED.Status,
+                    UpdatedAt = NOW(),
+                    UpdatedBy = 'DataMigrator-v1';",
+                    new
+                    {
+                        row.ID,
+                        Code = ToNullableInt((object)row.SoPhieu)?.ToString(),
+                        LegacyIssueNo = ToNullableInt((object)row.SoPhieu),
+                        IssueDate = row.NgayLapPhieu,
+                        ExtensionOfficerId = extensionOfficerId,
+                        VehicleId = vehicleId,
+                        ExternalVehicleNumber = row.SoXeThueNgoai,
+                        RequestedQuantity = row.SoLuongCap,
+                        GrossWeight = row.TongTrongLuong,
+                        VehicleWeight = row.TrongLuongXe,
+                        NetWeight = row.TrongLuong,
+                        UnitPrice = row.DonGia,
+                        TotalAmount = row.ThanhTien,
+                        TransportUnitPrice = row.DonGiaVanChuyen,
+                        TransportAmount = row.TienVanChuyen,
+                        EntryAt = row.NgayVao,
+                        ExitAt = row.NgayRa,
+                        MaterialId = materialId,
+                        LegacyMaterialRefId = legacyMaterialId,
+                        InvoiceWeight = row.TrongLuongHoaDon,
+                        DeductionPercent = row.PhanTramKhauTruTrongLuong,
+                        IsWeighted = ToNullableInt((object)row.DaCan) == 1,
+                        SeasonId = seasonId,
+                        StagingYardId = stagingYardId,
+                        SplitFromIssueId = ToNullableInt((object)row.TachTuPhieu),
+                        SplitBy = row.NguoiTach,
+                        AddedBy = row.AddBy,
+                        AddedAt = row.DateAdd,
+                        ModifiedBy = row.ModifyBy,
+                        ModifiedAt = row.DateModify,
+                        IncludeTransportCost = ToNullableInt((object)row.CoTinhCuoc) == 1,
+                        ActualWeight = row.TrongLuongThucTe,
+                        CaneTransportRatePercent = row.PhanTramGiaVanChuyenMia,
+                        Description = row.GhiChu,
+                        Status = 1,
+                    }, pgTransaction);
+
+                // Records the issue ID even when materialId is null, so receipts can still recognise
+                // the issue as migrated.
+                int? issueId = ToNullableInt((object)row.ID);
+                if (issueId.HasValue)
+                    oldIdToNewIdMap[issueId.Value] = materialId;
+
+                issuesMigrated++;
+                batchCount++;
+                // Progress is keyed to the running total rather than batchCount, so it keeps counting
+                // across batch resets.
+                if (issuesMigrated % 10_000 == 0)
+                    Console.WriteLine($"  Material issue progress: {issuesMigrated:N0} rows migrated...");
+
+                // Commit, then dispose, then begin, in that order: Npgsql allows only one transaction
+                // per connection at a time.
+                if (batchCount >= BatchSize)
+                {
+                    await pgTransaction.CommitAsync();
+                    await pgTransaction.DisposeAsync();
+                    pgTransaction = await pgsqlConnection.BeginTransactionAsync();
+                    batchCount = 0;
                 }
             }
-
-            // Same rule for season: null is kept, and unknown IDs are logged and cleared.
-            int? seasonId = ToNullableInt((object)row.VuTrongID);
-            if (seasonId.HasValue && !existingSeasonIds.Contains(seasonId.Value))
-            {
-                await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
-                seasonId = null;
-            }
-
-            // Same rule for staging yard.
-            int? stagingYardId = ToNullableInt((object)row.BaiTapKetID);
-            if (stagingYardId.HasValue && !existingStagingYardIds.Contains(stagingYardId.Value))
-            {
-                await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
-                stagingYardId = null;
-            }
-
-            // SplitFromIssueId is copied as is and is not checked against any ID set.
-            await pgsqlConnection.ExecuteAsync(@"INSERT INTO inventory.MaterialIssue
-                (Id, Code, LegacyIssueNo, IssueDate, ExtensionOfficerId, VehicleId, ExternalVehicleNumber, RequestedQuantity, GrossWeight, VehicleWeight, NetWeight, UnitPrice, TotalAmount, TransportUnitPrice, TransportAmount, EntryAt, ExitAt, MaterialId, LegacyMaterialRefId, InvoiceWeight, DeductionPercent, IsWeighted, SeasonId, StagingYardId, SplitFromIssueId, SplitBy, AddedBy, AddedAt, ModifiedBy, ModifiedAt, IncludeTransportCost, ActualWeight, CaneTransportRatePercent, Description, Status, CreatedBy)
-              VALUES
-                (@Id, @Code, @LegacyIssueNo, @IssueDate, @ExtensionOfficerId, @VehicleId, @ExternalVehicleNumber, @RequestedQuantity, @GrossWeight, @VehicleWeight, @NetWeight, @UnitPrice, @TotalAmount, @TransportUnitPrice, @TransportAmount, @EntryAt, @ExitAt, @MaterialId, @LegacyMaterialRefId, @InvoiceWeight, @DeductionPercent, @IsWeighted, @SeasonId, @StagingYardId, @SplitFromIssueId, @SplitBy, @AddedBy, @AddedAt, @ModifiedBy, @ModifiedAt, @IncludeTransportCost, @ActualWeight, @CaneTransportRatePercent, @Description, @Status, 'DataMigrator-v1')
-              ON CONFLICT (Id) DO UPDATE SET
-                Code = EXCLUDED.Code,
-                LegacyIssueNo = EXCLUDED.LegacyIssueNo,
-                IssueDate = EXCLUDED.IssueDate,
-                ExtensionOfficerId = EXCLUDED.ExtensionOfficerId,
-                VehicleId = EXCLUDED.VehicleId,
-                ExternalVehicleNumber = EXCLUDED.ExternalVehicleNumber,
-                RequestedQuantity = EXCLUDED.RequestedQuantity,
-                GrossWeight = EXCLUDED.GrossWeight,
-                VehicleWeight = EXCLUDED.VehicleWeight,
-                NetWeight = EXCLUDED.NetWeight,
-                UnitPrice = EXCLUDED.UnitPrice,
-                TotalAmount = EXCLUDED.TotalAmount,
-                TransportUnitPrice = EXCLUDED.TransportUnitPrice,
-                TransportAmount = EXCLUDED.TransportAmount,
-                EntryAt = EXCLUDED.EntryAt,
-                ExitAt = EXCLUDED.ExitAt,
-                MaterialId = EXCLUDED.MaterialId,
-                LegacyMaterialRefId = EXCLUDED.LegacyMaterialRefId,
-                InvoiceWeight = EXCLUDED.InvoiceWeight,
-                DeductionPercent = EXCLUDED.DeductionPercent,
-                IsWeighted = EXCLUDED.IsWeighted,
-                SeasonId = EXCLUDED.SeasonId,
-                StagingYardId = EXCLUDED.StagingYardId,
-                SplitFromIssueId = EXCLUDED.SplitFromIssueId,
-                SplitBy = EXCLUDED.SplitBy,
-                AddedBy = EXCLUDED.AddedBy,
-                AddedAt = EXCLUDED.AddedAt,
-                ModifiedBy = EXCLUDED.ModifiedBy,
-                ModifiedAt = EXCLUDED.ModifiedAt,
-                IncludeTransportCost = EXCLUDED.IncludeTransportCost,
-                ActualWeight = EXCLUDED.ActualWeight,
-                CaneTransportRatePercent = EXCLUDED.CaneTransportRatePercent,
-                Description = EXCLUDED.Description,
-                Status = EXCLUDED.Status,
-                UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';",
-                new
-                {
-                    row.ID,
-                    Code = ToNullableInt((object)row.SoPhieu)?.ToString(),
-                    LegacyIssueNo = ToNullableInt((object)row.SoPhieu),
-                    IssueDate = row.NgayLapPhieu,
-                    ExtensionOfficerId = extensionOfficerId,
-                    VehicleId = vehicleId,
-                    ExternalVehicleNumber = row.SoXeThueNgoai,
-                    RequestedQuantity = row.SoLuongCap,
-                    GrossWeight = row.TongTrongLuong,
-                    VehicleWeight = row.TrongLuongXe,
-                    NetWeight = row.TrongLuong,
-                    UnitPrice = row.DonGia,
-                    TotalAmount = row.ThanhTien,
-                    TransportUnitPrice = row.DonGiaVanChuyen,
-                    TransportAmount = row.TienVanChuyen,
-                    EntryAt = row.NgayVao,
-                    ExitAt = row.NgayRa,
-                    MaterialId = materialId,
-                    LegacyMaterialRefId = legacyMaterialId,
-                    InvoiceWeight = row.TrongLuongHoaDon,
-                    DeductionPercent = row.PhanTramKhauTruTrongLuong,
-                    IsWeighted = ToNullableInt((object)row.DaCan) == 1,
-                    SeasonId = seasonId,
-                    StagingYardId = stagingYardId,
-                    SplitFromIssueId = ToNullableInt((object)row.TachTuPhieu),
-                    SplitBy = row.NguoiTach,
-                    AddedBy = row.AddBy,
-                    AddedAt = row.DateAdd,
-                    ModifiedBy = row.ModifyBy,
-                    ModifiedAt = row.DateModify,
-                    IncludeTransportCost = ToNullableInt((object)row.CoTinhCuoc) == 1,
-                    ActualWeight = row.TrongLuongThucTe,
-                    CaneTransportRatePercent = row.PhanTramGiaVanChuyenMia,
-                    Description = row.GhiChu,
-                    Status = 1,
-                }, pgTransaction);
-
-            // Records the issue ID even when materialId is null, so receipts can still recognise
-            // the issue as migrated.
-            int? issueId = ToNullableInt((object)row.ID);
-            if (issueId.HasValue)
-                oldIdToNewIdMap[issueId.Value] = materialId;
-
-            issuesMigrated++;
-            batchCount++;
-            // Progress is keyed to the running total rather than batchCount, so it keeps counting
-            // across batch resets.
-            if (issuesMigrated % 10_000 == 0)
-                Console.WriteLine($"  Material issue progress: {issuesMigrated:N0} rows migrated...");
-
-            // Commit, then dispose, then begin, in that order: Npgsql allows only one transaction
-            // per connection at a time.
-            if (batchCount >= BatchSize)
-            {
-                await pgTransaction.CommitAsync();
-                await pgTransaction.DisposeAsync();
-                pgTransaction = await pgsqlConnection.BeginTransactionAsync();
-                batchCount = 0;
-            }
+        }
+        catch
+        {
+            // Disposing the uncommitted transaction rolls back the open batch and frees the
+            // connection before the error goes on.
+            await pgTransaction.DisposeAsync();
+            throw;
         }
         // Commits the remainder. For 25,000 rows that is two commits inside the loop, then one
         // here for 5,000. For exactly 20,000 rows this commits an empty transaction.
@@ -516,159 +526,169 @@ partial class Program
         batchCount = 0;
         pgTransaction = await pgsqlConnection.BeginTransactionAsync();
 
-        foreach (var row in receipts)
+        try
         {
-            // Same two-step check as VehicleId: first against legacy tbl_HopDong (cleared without
-            // logging), then against core.Contract (logged).
-            int? contractId = ToNullableForeignKey((object)row.HopDongID);
-            if (contractId.HasValue && !existingHopDongIds.Contains(contractId.Value))
+            foreach (var row in receipts)
             {
-                contractId = null;
-            }
-            else if (contractId.HasValue && !existingContractIds.Contains(contractId.Value))
-            {
-                await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "ContractId", contractId.Value, "Referenced core.Contract does not exist in target");
-                contractId = null;
-            }
-
-            int? materialIssueId = ToNullableForeignKey((object)row.XuatVatTuID);
-            // The legacy-side check runs first, so a reference dangling in the source is cleared
-            // silently and never logged as a target problem.
-            if (materialIssueId.HasValue && !existingXuatVatTuIds.Contains(materialIssueId.Value))
-            {
-                materialIssueId = null;
-            }
-            else if (materialIssueId.HasValue && !migratedMaterialIssueIds.Contains(materialIssueId.Value))
-            {
-                await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "MaterialIssueId", materialIssueId.Value, "Referenced inventory.MaterialIssue does not exist in target");
-                materialIssueId = null;
-            }
-
-            int? legacyMaterialIssueRefId = null;
-            // The map value is the material ID resolved for that issue. A receipt therefore takes
-            // its MaterialId from its issue. It stays null when the issue reference was cleared or
-            // the issue had no mapped material.
-            if (materialIssueId.HasValue && oldIdToNewIdMap.TryGetValue(materialIssueId.Value, out var legacyIdRefId))
-                legacyMaterialIssueRefId = legacyIdRefId;
-
-            int? seasonId = ToNullableInt((object)row.VuTrongID);
-            if (seasonId.HasValue && !existingSeasonIds.Contains(seasonId.Value))
-            {
-                await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
-                seasonId = null;
-            }
-
-            int? stagingYardId = ToNullableInt((object)row.BaiTapKetID);
-            if (stagingYardId.HasValue && !existingStagingYardIds.Contains(stagingYardId.Value))
-            {
-                await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
-                stagingYardId = null;
-            }
-
-            int? extensionOfficerId = ToNullableInt((object)row.CanBoNongVuID);
-            if (extensionOfficerId.HasValue && !existingExtensionOfficerIds.Contains(extensionOfficerId.Value))
-            {
-                await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
-                extensionOfficerId = null;
-            }
-
-            // Same two-step check: first against legacy tbl_DauTu, then against core.Investment.
-            int? investmentId = ToNullableForeignKey((object)row.DauTuID);
-            if (investmentId.HasValue && !existingDauTuIds.Contains(investmentId.Value))
-            {
-                investmentId = null;
-            }
-            else if (investmentId.HasValue && !existingInvestmentIds.Contains(investmentId.Value))
-            {
-                await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "InvestmentId", investmentId.Value, "Referenced core.Investment does not exist in target");
-                investmentId = null;
-            }
-
-            await pgsqlConnection.ExecuteAsync(@"INSERT INTO inventory.MaterialReceipt
-                (Id, ContractId, MaterialIssueId, MaterialId, ReceiptDate, Quantity, ActualQuantity, UnitPrice, TotalAmount, InterestRate, InterestStartDate, InstallmentNo, SeasonId, Description, StagingYardId, TransportUnitPrice, TransportAmount, ExtensionOfficerId, IsTransferredToInvestment, TransferUserName, TransferredAt, IsDebtTransferred, DebtTransferUserName, DebtTransferredAt, OriginalReceiverName, InvestmentId, CreatedByUserId, ModifiedByUserId, ModifiedAt, LegacyIssueId, Status, CreatedBy)
-              VALUES
-                (@Id, @ContractId, @MaterialIssueId, @MaterialId, @ReceiptDate, @Quantity, @ActualQuantity, @UnitPrice, @TotalAmount, @InterestRate, @InterestStartDate, @InstallmentNo, @SeasonId, @Description, @StagingYardId, @TransportUnitPrice, @TransportAmount, @ExtensionOfficerId, @IsTransferredToInvestment, @TransferUserName, @TransferredAt, @IsDebtTransferred, @DebtTransferUserName, @DebtTransferredAt, @OriginalReceiverName, @InvestmentId, @CreatedByUserId, @ModifiedByUserId, @ModifiedAt, @LegacyIssueId, @Status, 'DataMigrator-v1')
-              ON CONFLICT (Id) DO UPDATE SET
-                ContractId = EXCLUDED.ContractId,
-                MaterialIssueId = EXCLUDED.MaterialIssueId,
-                MaterialId = EXCLUDED.MaterialId,
-                ReceiptDate = EXCLUDED.ReceiptDate,
-                Quantity = EXCLUDED.Quantity,
-                ActualQuantity = EXCLUDED.ActualQuantity,
-                UnitPrice = EXCLUDED.UnitPrice,
-                TotalAmount = EXCLUDED.TotalAmount,
-                InterestRate = EXCLUDED.InterestRate,
-                InterestStartDate = EXCLUDED.InterestStartDate,
-                InstallmentNo = EXCLUDED.InstallmentNo,
-                SeasonId = EXCLUDED.SeasonId,
-                Description = EXCLUDED.Description,
-                StagingYardId = EXCLUDED.StagingYardId,
-                TransportUnitPrice = EXCLUDED.TransportUnitPrice,
-                TransportAmount = EXCLUDED.TransportAmount,
-                ExtensionOfficerId = EXCLUDED.ExtensionOfficerId,
-                IsTransferredToInvestment = EXCLUDED.IsTransferredToInvestment,
-                TransferUserName = EXCLUDED.TransferUserName,
-                TransferredAt = EXCLUDED.TransferredAt,
-                IsDebtTransferred = EXCLUDED.IsDebtTransferred,
-                DebtTransferUserName = EXCLUDED.DebtTransferUserName,
-                DebtTransferredAt = EXCLUDED.DebtTransferredAt,
-                OriginalReceiverName = EXCLUDED.OriginalReceiverName,
-                InvestmentId = EXCLUDED.InvestmentId,
-                CreatedByUserId = EXCLUDED.CreatedByUserId,
-                ModifiedByUserId = EXCLUDED.ModifiedByUserId,
-                ModifiedAt = EXCLUDED.ModifiedAt,
-                LegacyIssueId = EXCLUDED.LegacyIssueId,
-                Status = EXCLUDED.Status,
-                UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';",
-                new
+                // Same two-step check as VehicleId: first against legacy tbl_HopDong (cleared without
+                // logging), then against core.Contract (logged).
+                int? contractId = ToNullableForeignKey((object)row.HopDongID);
+                if (contractId.HasValue && !existingHopDongIds.Contains(contractId.Value))
                 {
-                    row.ID,
-                    ContractId = contractId,
-                    MaterialIssueId = materialIssueId,
-                    MaterialId = legacyMaterialIssueRefId,
-                    ReceiptDate = row.NgayNhan,
-                    Quantity = row.SoLuong,
-                    ActualQuantity = row.SoLuongThuc,
-                    UnitPrice = row.DonGia,
-                    TotalAmount = row.SoTien,
-                    InterestRate = row.LaiSuat,
-                    InterestStartDate = row.NgayTinhLai,
-                    InstallmentNo = ToNullableInt((object)row.Dot),
-                    SeasonId = seasonId,
-                    Description = row.GhiChu,
-                    StagingYardId = stagingYardId,
-                    TransportUnitPrice = row.DonGiaVanChuyen,
-                    TransportAmount = row.TienVanChuyen,
-                    ExtensionOfficerId = extensionOfficerId,
-                    IsTransferredToInvestment = ToNullableInt((object)row.DaChuyenDauTu) == 1,
-                    TransferUserName = row.NguoiChuyen,
-                    TransferredAt = row.NgayChuyen,
-                    IsDebtTransferred = ToNullableInt((object)row.ChuyenNo) == 1,
-                    DebtTransferUserName = row.NguoiChuyenNo,
-                    DebtTransferredAt = row.NgayChuyenNo,
-                    OriginalReceiverName = row.NguoiNhanBanDau,
-                    InvestmentId = investmentId,
-                    CreatedByUserId = ToNullableInt((object)row.CreateBy),
-                    ModifiedByUserId = ToNullableInt((object)row.ModifyBy),
-                    ModifiedAt = row.DateModify,
-                    LegacyIssueId = ToNullableInt((object)row.XuatVatTuID),
-                    Status = 1,
-                }, pgTransaction);
+                    contractId = null;
+                }
+                else if (contractId.HasValue && !existingContractIds.Contains(contractId.Value))
+                {
+                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "ContractId", contractId.Value, "Referenced core.Contract does not exist in target");
+                    contractId = null;
+                }
 
-            receiptsMigrated++;
-            batchCount++;
-            if (receiptsMigrated % 10_000 == 0)
-                Console.WriteLine($"  Material receipt progress: {receiptsMigrated:N0} rows migrated...");
+                int? materialIssueId = ToNullableForeignKey((object)row.XuatVatTuID);
+                // The legacy-side check runs first, so a reference dangling in the source is cleared
+                // silently and never logged as a target problem.
+                if (materialIssueId.HasValue && !existingXuatVatTuIds.Contains(materialIssueId.Value))
+                {
+                    materialIssueId = null;
+                }
+                else if (materialIssueId.HasValue && !migratedMaterialIssueIds.Contains(materialIssueId.Value))
+                {
+                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "MaterialIssueId", materialIssueId.Value, "Referenced inventory.MaterialIssue does not exist in target");
+                    materialIssueId = null;
+                }
 
-            // Same batch rollover as for issues; batchCount was reset to 0 before this loop.
-            if (batchCount >= BatchSize)
-            {
-                await pgTransaction.CommitAsync();
-                await pgTransaction.DisposeAsync();
-                pgTransaction = await pgsqlConnection.BeginTransactionAsync();
-                batchCount = 0;
+                int? legacyMaterialIssueRefId = null;
+                // The map value is the material ID resolved for that issue. A receipt therefore takes
+                // its MaterialId from its issue. It stays null when the issue reference was cleared or
+                // the issue had no mapped material.
+                if (materialIssueId.HasValue && oldIdToNewIdMap.TryGetValue(materialIssueId.Value, out var legacyIdRefId))
+                    legacyMaterialIssueRefId = legacyIdRefId;
+
+                int? seasonId = ToNullableInt((object)row.VuTrongID);
+                if (seasonId.HasValue && !existingSeasonIds.Contains(seasonId.Value))
+                {
+                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    seasonId = null;
+                }
+
+                int? stagingYardId = ToNullableInt((object)row.BaiTapKetID);
+                if (stagingYardId.HasValue && !existingStagingYardIds.Contains(stagingYardId.Value))
+                {
+                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
+                    stagingYardId = null;
+                }
+
+                int? extensionOfficerId = ToNullableInt((object)row.CanBoNongVuID);
+                if (extensionOfficerId.HasValue && !existingExtensionOfficerIds.Contains(extensionOfficerId.Value))
+                {
+                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
+                    extensionOfficerId = null;
+                }
+
+                // Same two-step check: first against legacy tbl_DauTu, then against core.Investment.
+                int? investmentId = ToNullableForeignKey((object)row.DauTuID);
+                if (investmentId.HasValue && !existingDauTuIds.Contains(investmentId.Value))
+                {
+                    investmentId = null;
+                }
+                else if (investmentId.HasValue && !existingInvestmentIds.Contains(investmentId.Value))
+                {
+                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "InvestmentId", investmentId.Value, "Referenced core.Investment does not exist in target");
+                    investmentId = null;
+                }
+
+                await pgsqlConnection.ExecuteAsync(@"INSERT INTO inventory.MaterialReceipt
+                    (Id, ContractId, MaterialIssueId, MaterialId, ReceiptDate, Quantity, ActualQuantity, UnitPrice, TotalAmount, InterestRate, InterestStartDate, InstallmentNo, SeasonId, Description, StagingYardId, TransportUnitPrice, TransportAmount, ExtensionOfficerId, IsTransferredToInvestment, TransferUserName, TransferredAt, IsDebtTransferred, DebtTransferUserName, DebtTransferredAt, OriginalReceiverName, InvestmentId, CreatedByUserId, ModifiedByUserId, ModifiedAt, LegacyIssueId, Status, CreatedBy)
+                  VALUES
+                    (@Id, @ContractId, @MaterialIssueId, @MaterialId, @ReceiptDate, @Quantity, @ActualQuantity, @UnitPrice, @TotalAmount, @InterestRate, @InterestStartDate, @InstallmentNo, @SeasonId, @Description, @StagingYardId, @TransportUnitPrice, @TransportAmount, @ExtensionOfficerId, @IsTransferredToInvestment, @TransferUserName, @TransferredAt, @IsDebtTransferred, @DebtTransferUserName, @DebtTransferredAt, @OriginalReceiverName, @InvestmentId, @CreatedByUserId, @ModifiedByUserId, @ModifiedAt, @LegacyIssueId, @Status, 'DataMigrator-v1')
+                  ON CONFLICT (Id) DO UPDATE SET
+                    ContractId = EXCLUDED.ContractId,
+                    MaterialIssueId = EXCLUDED.MaterialIssueId,
+                    MaterialId = EXCLUDED.MaterialId,
+                    ReceiptDate = EXCLUDED.ReceiptDate,
+                    Quantity = EXCLUDED.Quantity,
+                    ActualQuantity = EXCLUDED.ActualQuantity,
+                    UnitPrice = EXCLUDED.UnitPrice,
+                    TotalAmount = EXCLUDED.TotalAmount,
+                    InterestRate = EXCLUDED.InterestRate,
+                    InterestStartDate = EXCLUDED.InterestStartDate,
+                    InstallmentNo = EXCLUDED.InstallmentNo,
+                    SeasonId = EXCLUDED.SeasonId,
+                    Description = EXCLUDED.Description,
+                    StagingYardId = EXCLUDED.StagingYardId,
+                    TransportUnitPrice = EXCLUDED.TransportUnitPrice,
+                    TransportAmount = EXCLUDED.TransportAmount,
+                    ExtensionOfficerId = EXCLUDED.ExtensionOfficerId,
+                    IsTransferredToInvestment = EXCLUDED.IsTransferredToInvestment,
+                    TransferUserName = EXCLUDED.TransferUserName,
+                    TransferredAt = EXCLUDED.TransferredAt,
+                    IsDebtTransferred = EXCLUDED.IsDebtTransferred,
+                    DebtTransferUserName = EXCLUDED.DebtTransferUserName,
+                    DebtTransferredAt = EXCLUDED.DebtTransferredAt,
+                    OriginalReceiverName = EXCLUDED.OriginalReceiverName,
+                    InvestmentId = EXCLUDED.InvestmentId,
+                    CreatedByUserId = EXCLUDED.CreatedByUserId,
+                    ModifiedByUserId = EXCLUDED.ModifiedByUserId,
+                    ModifiedAt = EXCLUDED.ModifiedAt,
+                    LegacyIssueId = EXCLUDED.LegacyIssueId,
+                    Status = EXCLUDED.Status,
+                    UpdatedAt = NOW(),
+                    UpdatedBy = 'DataMigrator-v1';",
+                    new
+                    {
+                        row.ID,
+                        ContractId = contractId,
+                        MaterialIssueId = materialIssueId,
+                        MaterialId = legacyMaterialIssueRefId,
+                        ReceiptDate = row.NgayNhan,
+                        Quantity = row.SoLuong,
+                        ActualQuantity = row.SoLuongThuc,
+                        UnitPrice = row.DonGia,
+                        TotalAmount = row.SoTien,
+                        InterestRate = row.LaiSuat,
+                        InterestStartDate = row.NgayTinhLai,
+                        InstallmentNo = ToNullableInt((object)row.Dot),
+                        SeasonId = seasonId,
+                        Description = row.GhiChu,
+                        StagingYardId = stagingYardId,
+                        TransportUnitPrice = row.DonGiaVanChuyen,
+                        TransportAmount = row.TienVanChuyen,
+                        ExtensionOfficerId = extensionOfficerId,
+                        IsTransferredToInvestment = ToNullableInt((object)row.DaChuyenDauTu) == 1,
+                        TransferUserName = row.NguoiChuyen,
+                        TransferredAt = row.NgayChuyen,
+                        IsDebtTransferred = ToNullableInt((object)row.ChuyenNo) == 1,
+                        DebtTransferUserName = row.NguoiChuyenNo,
+                        DebtTransferredAt = row.NgayChuyenNo,
+                        OriginalReceiverName = row.NguoiNhanBanDau,
+                        InvestmentId = investmentId,
+                        CreatedByUserId = ToNullableInt((object)row.CreateBy),
+                        ModifiedByUserId = ToNullableInt((object)row.ModifyBy),
+                        ModifiedAt = row.DateModify,
+                        LegacyIssueId = ToNullableInt((object)row.XuatVatTuID),
+                        Status = 1,
+                    }, pgTransaction);
+
+                receiptsMigrated++;
+                batchCount++;
+                if (receiptsMigrated % 10_000 == 0)
+                    Console.WriteLine($"  Material receipt progress: {receiptsMigrated:N0} rows migrated...");
+
+                // Same batch rollover as for issues; batchCount was reset to 0 before this loop.
+                if (batchCount >= BatchSize)
+                {
+                    await pgTransaction.CommitAsync();
+                    await pgTransaction.DisposeAsync();
+                    pgTransaction = await pgsqlConnection.BeginTransactionAsync();
+                    batchCount = 0;
+                }
             }
+        }
+        catch
+        {
+            // Disposing the uncommitted transaction rolls back the open batch and frees the
+            // connection before the error goes on.
+            await pgTransaction.DisposeAsync();
+            throw;
         }
         // Commits the last partial batch of receipts, the same way as for issues.
         await pgTransaction.CommitAsync();
