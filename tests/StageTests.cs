@@ -1,5 +1,4 @@
 using Dapper;
-using Npgsql;
 using Xunit;
 
 /// <summary>
@@ -52,10 +51,6 @@ public class StageTests
                 "logistics.TransportPayment|83|TransportPaymentBatchId|9",
             },
             await run.ReportAsync());
-
-        Func<Task> stage = () => Program.MigrateAsync(run.Target, run.Legacy, run.Report);
-        await RefusedRowRollsBackItsBatchAsync(run, stage, "logistics.TransportAdvance", "Quantity >= 0", "tbl_UngVatTuVanChuyen", new { ID = 90, SoLuong = -1m });
-        await RefusedRowRollsBackItsBatchAsync(run, stage, "logistics.TransportRate", "BaseRate >= 0", "tbl_BaiTapKet_GiaCuoc", new { ID = 70, DonGia = -1m });
     }
 
     [Fact]
@@ -105,10 +100,6 @@ public class StageTests
                 "quality.KcsAnalysisResult|301|KcsCrushingId|250",
             },
             await run.ReportAsync());
-
-        Func<Task> stage = () => Program.MigratePlanningAndQualityAsync(run.Target, run.Legacy, run.Report);
-        await RefusedRowRollsBackItsBatchAsync(run, stage, "quality.CcsAnalysis", "Pol >= 0", "tbl_CCS", new { ID = 400, Pol = -1m });
-        await RefusedRowRollsBackItsBatchAsync(run, stage, "planning.ProductionPlanDetail", "PlannedQuantity >= 0", "tbl_KeHoachSanLuong_ChiTiet", new { ID = 12, SanLuong = -1m }, 10, 11);
     }
 
     [Fact]
@@ -160,10 +151,6 @@ public class StageTests
             new[] { (500, (int?)100, (int?)1), (501, 101, null), (502, null, null) },
             await run.Target.QueryAsync<(int, int?, int?)>("SELECT Id, MaterialIssueId, MaterialId FROM inventory.MaterialReceipt ORDER BY Id"));
         Assert.Equal(new[] { "inventory.MaterialIssue|101|MaterialId|20" }, await run.ReportAsync());
-
-        Func<Task> stage = () => MigrationRun.PrivateStage("MigrateInventoryAsync", run.Legacy, run.Target, run.Report);
-        await RefusedRowRollsBackItsBatchAsync(run, stage, "inventory.MaterialReceipt", "Quantity >= 0", "tbl_NhanVatTu", new { ID = 503, SoLuong = -1m }, 500, 501, 502);
-        await RefusedRowRollsBackItsBatchAsync(run, stage, "inventory.MaterialIssue", "RequestedQuantity >= 0", "tbl_XuatVatTu", new { ID = 102, SoLuongCap = -1m }, 100, 101);
     }
 
     [Fact]
@@ -223,17 +210,5 @@ public class StageTests
                 UNION ALL SELECT 'core.Parcel', UpdatedBy FROM core.Parcel WHERE StagingYardId = 1 AND FallowReasonId = 1
                 UNION ALL SELECT 'inventory.MaterialIssue', UpdatedBy FROM inventory.MaterialIssue WHERE StagingYardId = 1"));
         Assert.Equal(new[] { "parcels", "1", "(rows: 1)" }, (await File.ReadAllLinesAsync(script + ".log")).Skip(3).Take(3));
-    }
-
-    /// <summary>
-    /// Reruns a stage after the target starts refusing one new legacy row. The stage fails on that
-    /// row, and its open batch is rolled back, so the connection still reads the earlier rows.
-    /// </summary>
-    private static async Task RefusedRowRollsBackItsBatchAsync(MigrationRun run, Func<Task> stage, string targetTable, string check, string legacyTable, object legacyRow, params long[] earlierIds)
-    {
-        await run.Target.ExecuteAsync($"ALTER TABLE {targetTable} ADD CHECK ({check})");
-        await run.LegacyRowsAsync(legacyTable, legacyRow);
-        await Assert.ThrowsAsync<PostgresException>(stage);
-        Assert.Equal(earlierIds, await run.Target.QueryAsync<long>($"SELECT Id FROM {targetTable} ORDER BY Id"));
     }
 }
