@@ -266,7 +266,7 @@ partial class Program
             // Nullable FK -- null is valid. Only clean up references that do not exist in the target database.
             if (goodsCategoryId.HasValue && !existingGoodsCategoryIds.Contains(goodsCategoryId.Value))
             {
-                await LogInvalidFk(invalidFkWriter, "inventory.GoodsItem", (object)row.ID, "GoodsCategoryId", goodsCategoryId.Value, "Referenced inventory.GoodsCategory does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "inventory.GoodsItem", (object)row.ID, "GoodsCategoryId", goodsCategoryId.Value, "Referenced inventory.GoodsCategory does not exist in target");
                 goodsCategoryId = null;
             }
 
@@ -332,21 +332,21 @@ partial class Program
             
                 if (extensionOfficerId.HasValue && !existingExtensionOfficerIds.Contains(extensionOfficerId.Value))
                 {
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
                     extensionOfficerId = null;
                 }
 
                 // Checked against legacy tbl_XeVanChuyen first, and cleared without logging when
                 // missing there. Only IDs found in the legacy source but absent from logistics.Vehicle
                 // are logged.
-                int? vehicleId = ToNullableForeignKey((object)row.XeID);
+                int? vehicleId = ToNullableInt((object)row.XeID);
                 if (vehicleId.HasValue && !existingXeIds.Contains(vehicleId.Value))
                 {
                     vehicleId = null;
                 }
                 else if (vehicleId.HasValue && !existingVehicleIds.Contains(vehicleId.Value))
                 {
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
                     vehicleId = null;
                 }
 
@@ -364,7 +364,7 @@ partial class Program
                     {
                         // materialId is already null here; the log records the unresolved legacy
                         // value.
-                        await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "MaterialId", legacyMaterialId.Value, "Referenced inventory.Material does not exist for LegacyInvestmentTypeId");
+                        await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "MaterialId", legacyMaterialId.Value, "Referenced inventory.Material does not exist for LegacyInvestmentTypeId");
                     }
                 }
 
@@ -372,7 +372,7 @@ partial class Program
                 int? seasonId = ToNullableInt((object)row.VuTrongID);
                 if (seasonId.HasValue && !existingSeasonIds.Contains(seasonId.Value))
                 {
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                     seasonId = null;
                 }
 
@@ -380,7 +380,7 @@ partial class Program
                 int? stagingYardId = ToNullableInt((object)row.BaiTapKetID);
                 if (stagingYardId.HasValue && !existingStagingYardIds.Contains(stagingYardId.Value))
                 {
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialIssue", (object)row.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
                     stagingYardId = null;
                 }
 
@@ -532,18 +532,18 @@ partial class Program
             {
                 // Same two-step check as VehicleId: first against legacy tbl_HopDong (cleared without
                 // logging), then against core.Contract (logged).
-                int? contractId = ToNullableForeignKey((object)row.HopDongID);
+                int? contractId = ToNullableInt((object)row.HopDongID);
                 if (contractId.HasValue && !existingHopDongIds.Contains(contractId.Value))
                 {
                     contractId = null;
                 }
                 else if (contractId.HasValue && !existingContractIds.Contains(contractId.Value))
                 {
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "ContractId", contractId.Value, "Referenced core.Contract does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "ContractId", contractId.Value, "Referenced core.Contract does not exist in target");
                     contractId = null;
                 }
 
-                int? materialIssueId = ToNullableForeignKey((object)row.XuatVatTuID);
+                int? materialIssueId = ToNullableInt((object)row.XuatVatTuID);
                 // The legacy-side check runs first, so a reference dangling in the source is cleared
                 // silently and never logged as a target problem.
                 if (materialIssueId.HasValue && !existingXuatVatTuIds.Contains(materialIssueId.Value))
@@ -552,7 +552,7 @@ partial class Program
                 }
                 else if (materialIssueId.HasValue && !migratedMaterialIssueIds.Contains(materialIssueId.Value))
                 {
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "MaterialIssueId", materialIssueId.Value, "Referenced inventory.MaterialIssue does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "MaterialIssueId", materialIssueId.Value, "Referenced inventory.MaterialIssue does not exist in target");
                     materialIssueId = null;
                 }
 
@@ -566,33 +566,33 @@ partial class Program
                 int? seasonId = ToNullableInt((object)row.VuTrongID);
                 if (seasonId.HasValue && !existingSeasonIds.Contains(seasonId.Value))
                 {
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                     seasonId = null;
                 }
 
                 int? stagingYardId = ToNullableInt((object)row.BaiTapKetID);
                 if (stagingYardId.HasValue && !existingStagingYardIds.Contains(stagingYardId.Value))
                 {
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
                     stagingYardId = null;
                 }
 
                 int? extensionOfficerId = ToNullableInt((object)row.CanBoNongVuID);
                 if (extensionOfficerId.HasValue && !existingExtensionOfficerIds.Contains(extensionOfficerId.Value))
                 {
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
                     extensionOfficerId = null;
                 }
 
                 // Same two-step check: first against legacy tbl_DauTu, then against core.Investment.
-                int? investmentId = ToNullableForeignKey((object)row.DauTuID);
+                int? investmentId = ToNullableInt((object)row.DauTuID);
                 if (investmentId.HasValue && !existingDauTuIds.Contains(investmentId.Value))
                 {
                     investmentId = null;
                 }
                 else if (investmentId.HasValue && !existingInvestmentIds.Contains(investmentId.Value))
                 {
-                    await LogInvalidFk(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "InvestmentId", investmentId.Value, "Referenced core.Investment does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "inventory.MaterialReceipt", (object)row.ID, "InvestmentId", investmentId.Value, "Referenced core.Investment does not exist in target");
                     investmentId = null;
                 }
 

@@ -73,7 +73,7 @@ internal partial class Program
 
             if (villageId is not null && !validVillageIds.Contains(villageId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.StagingYard", (object)stagingYard.ID, "VillageId", villageId.Value, "Referenced ref.Village does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.StagingYard", (object)stagingYard.ID, "VillageId", villageId.Value, "Referenced ref.Village does not exist in target");
                 villageId = null;
             }
 
@@ -88,7 +88,7 @@ internal partial class Program
 
             if (communeId is not null && !validCommuneIds.Contains(communeId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.StagingYard", (object)stagingYard.ID, "CommuneId", communeId.Value, "Referenced ref.Commune does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.StagingYard", (object)stagingYard.ID, "CommuneId", communeId.Value, "Referenced ref.Commune does not exist in target");
                 communeId = null;
             }
 
@@ -110,7 +110,7 @@ internal partial class Program
 
             if (districtId is not null && !validDistrictIds.Contains(districtId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.StagingYard", (object)stagingYard.ID, "DistrictId", districtId.Value, "Referenced ref.District does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.StagingYard", (object)stagingYard.ID, "DistrictId", districtId.Value, "Referenced ref.District does not exist in target");
                 districtId = null;
             }
 
@@ -125,7 +125,7 @@ internal partial class Program
 
             if (extensionOfficerId is not null && !validExtensionOfficerIds.Contains(extensionOfficerId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.StagingYard", (object)stagingYard.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.StagingYard", (object)stagingYard.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
                 extensionOfficerId = null;
             }
 
@@ -206,7 +206,7 @@ internal partial class Program
 
                 if (stagingYardId is not null && !validStagingYardIds.Contains(stagingYardId.Value))
                 {
-                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportRate", (object)transportRate.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportRate", (object)transportRate.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
                     stagingYardId = null;
                 }
 
@@ -214,7 +214,7 @@ internal partial class Program
 
                 if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
                 {
-                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportRate", (object)transportRate.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportRate", (object)transportRate.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                     seasonId = null;
                 }
 
@@ -296,7 +296,7 @@ internal partial class Program
             int? villageId = ToNullableInt((object)msy.ThonID);
             if (villageId is not null && !validVillageIds.Contains(villageId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.MaterialStagingYard", (object)msy.ID, "VillageId", villageId.Value, "Referenced ref.Village does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.MaterialStagingYard", (object)msy.ID, "VillageId", villageId.Value, "Referenced ref.Village does not exist in target");
                 villageId = null;
             }
 
@@ -305,7 +305,7 @@ internal partial class Program
             int? communeId = ToNullableInt((object)msy.XaID);
             if (communeId is not null && !validCommuneIds.Contains(communeId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.MaterialStagingYard", (object)msy.ID, "CommuneId", communeId.Value, "Referenced ref.Commune does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.MaterialStagingYard", (object)msy.ID, "CommuneId", communeId.Value, "Referenced ref.Commune does not exist in target");
                 communeId = null;
             }
 
@@ -322,14 +322,14 @@ internal partial class Program
 
             if (districtId is not null && !validDistrictIds.Contains(districtId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.MaterialStagingYard", (object)msy.ID, "DistrictId", districtId.Value, "Referenced ref.District does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.MaterialStagingYard", (object)msy.ID, "DistrictId", districtId.Value, "Referenced ref.District does not exist in target");
                 districtId = null;
             }
 
             int? extensionOfficerId = ToNullableInt((object)msy.CanBoNongVuID);
             if (extensionOfficerId is not null && !validExtensionOfficerIds.Contains(extensionOfficerId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.MaterialStagingYard", (object)msy.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.MaterialStagingYard", (object)msy.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
                 extensionOfficerId = null;
             }
 
@@ -397,14 +397,14 @@ internal partial class Program
             // Checked only against the target, so every unknown yard is reported.
             if (msyId is not null && !validMaterialStagingYardIds.Contains(msyId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.MaterialTransportRate", (object)mtr.ID, "MaterialStagingYardId", msyId.Value, "Referenced logistics.MaterialStagingYard does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.MaterialTransportRate", (object)mtr.ID, "MaterialStagingYardId", msyId.Value, "Referenced logistics.MaterialStagingYard does not exist in target");
                 msyId = null;
             }
 
             int? seasonId = ToNullableInt((object)mtr.VuTrongID);
             if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.MaterialTransportRate", (object)mtr.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.MaterialTransportRate", (object)mtr.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                 seasonId = null;
             }
 
@@ -454,7 +454,7 @@ internal partial class Program
             int? seasonId = ToNullableInt((object)tc.VuTrongID);
             if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportContract", (object)tc.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportContract", (object)tc.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                 seasonId = null;
             }
 
@@ -534,14 +534,14 @@ internal partial class Program
 
             if (transportContractId is not null && !validTransportContractIds.Contains(transportContractId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.Vehicle", (object)v.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.Vehicle", (object)v.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
                 transportContractId = null;
             }
 
             int? seasonId = ToNullableInt((object)v.VuTrongID);
             if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.Vehicle", (object)v.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.Vehicle", (object)v.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                 seasonId = null;
             }
 
@@ -653,28 +653,28 @@ internal partial class Program
 
                 if (transportContractId is not null && !validTransportContractIds.Contains(transportContractId.Value))
                 {
-                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
                     transportContractId = null;
                 }
 
                 int? vehicleId = ToNullableInt((object)vma.XeID);
                 if (vehicleId is not null && !validVehicleIds.Contains(vehicleId.Value))
                 {
-                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
                     vehicleId = null;
                 }
 
                 int? transportMaterialId = ToNullableInt((object)vma.VatTuID);
                 if (transportMaterialId is not null && !validTransportMaterialIds.Contains(transportMaterialId.Value))
                 {
-                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "TransportMaterialId", transportMaterialId.Value, "Referenced logistics.TransportMaterial does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "TransportMaterialId", transportMaterialId.Value, "Referenced logistics.TransportMaterial does not exist in target");
                     transportMaterialId = null;
                 }
 
                 int? seasonId = ToNullableInt((object)vma.VuTrongID);
                 if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
                 {
-                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                     seasonId = null;
                 }
 
@@ -771,7 +771,7 @@ internal partial class Program
             {
                 // Batch rows carry no ID, so the report line is keyed by the legacy batch number
                 // instead.
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportPaymentBatch", (object)batch.DotTT, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportPaymentBatch", (object)batch.DotTT, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                 seasonId = null;
             }
 
@@ -829,14 +829,14 @@ internal partial class Program
             // Payments check only the target set, so every unknown contract is reported.
             if (transportContractId is not null && !validTransportContractIds.Contains(transportContractId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportPayment", (object)tp.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportPayment", (object)tp.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
                 transportContractId = null;
             }
 
             int? seasonId = ToNullableInt((object)tp.VuTrongID);
             if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportPayment", (object)tp.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportPayment", (object)tp.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                 seasonId = null;
             }
 
@@ -856,7 +856,7 @@ internal partial class Program
                 {
                     // transportPaymentBatchId is already null here, so this only reports the
                     // missing batch.
-                    await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportPayment", (object)tp.ID, "TransportPaymentBatchId", paymentBatchNo.Value, "Referenced logistics.TransportPaymentBatch does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportPayment", (object)tp.ID, "TransportPaymentBatchId", paymentBatchNo.Value, "Referenced logistics.TransportPaymentBatch does not exist in target");
                 }
             }
 
@@ -905,14 +905,14 @@ internal partial class Program
             int? stagingYardId = ToNullableInt((object)gtr.BaiTapKetID);
             if (stagingYardId is not null && !validStagingYardIds.Contains(stagingYardId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.GeneralTransportRate", (object)gtr.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.GeneralTransportRate", (object)gtr.ID, "StagingYardId", stagingYardId.Value, "Referenced logistics.StagingYard does not exist in target");
                 stagingYardId = null;
             }
 
             int? seasonId = ToNullableInt((object)gtr.VuTrongID);
             if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.GeneralTransportRate", (object)gtr.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.GeneralTransportRate", (object)gtr.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                 seasonId = null;
             }
 
@@ -968,21 +968,21 @@ internal partial class Program
             int? transportContractId = ToNullableInt((object)adv.HopDongVanChuyenID);
             if (transportContractId is not null && !validTransportContractIds.Contains(transportContractId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)adv.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)adv.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
                 transportContractId = null;
             }
 
             int? vehicleId = ToNullableInt((object)adv.XeID);
             if (vehicleId is not null && !validVehicleIds.Contains(vehicleId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)adv.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)adv.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
                 vehicleId = null;
             }
 
             int? seasonId = ToNullableInt((object)adv.VuTrongID);
             if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
             {
-                await WritePolicyExceptionLineAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)adv.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)adv.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                 seasonId = null;
             }
 

@@ -78,7 +78,7 @@ partial class Program
             if (parcelId == null || parcelId <= 0)
             {
                 skippedParcelCount++;
-                await WriteInvalidFkAsync(invalidFkWriter, "core.Parcel", (object)parcel.ID, "Id", (object)parcel.ID, "Legacy parcel row has an invalid ID");
+                await LogInvalidReferenceAsync(invalidFkWriter, "core.Parcel", (object)parcel.ID, "Id", (object)parcel.ID, "Legacy parcel row has an invalid ID");
                 continue;
             }
 
@@ -94,7 +94,7 @@ partial class Program
             if (!validContractIds.Contains(contractId.Value))
             {
                 skippedParcelCount++;
-                await WriteInvalidFkAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "ContractId", (object)parcel.HopDongID, "Missing referenced core.Contract in target or null legacy HopDongID");
+                await LogInvalidReferenceAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "ContractId", (object)parcel.HopDongID, "Missing referenced core.Contract in target or null legacy HopDongID");
                 continue;
             }
 
@@ -103,14 +103,14 @@ partial class Program
             // null, and the row is still written.
             if (stationId != null && !validFieldStationIds.Contains(stationId.Value))
             {
-                await WriteInvalidFkAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "StationId", stationId.Value, "Legacy TramNongVuID does not exist in ref.FieldStation");
+                await LogInvalidReferenceAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "StationId", stationId.Value, "Legacy TramNongVuID does not exist in ref.FieldStation");
                 stationId = null;
             }
 
             int? plantingMethodId = ToNullableInt((object)parcel.PlantingMethodId);
             if (plantingMethodId != null && !validPlantingMethodIds.Contains(plantingMethodId.Value))
             {
-                await WriteInvalidFkAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "PlantingMethodId", plantingMethodId.Value, "Legacy KieuTrongID does not exist in ref.PlantingMethod");
+                await LogInvalidReferenceAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "PlantingMethodId", plantingMethodId.Value, "Legacy KieuTrongID does not exist in ref.PlantingMethod");
                 plantingMethodId = null;
             }
 
@@ -123,7 +123,7 @@ partial class Program
             }
             else if (roadConditionId != null && !validRoadConditionIds.Contains(roadConditionId.Value))
             {
-                await WriteInvalidFkAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "RoadConditionId", roadConditionId.Value, "Legacy HienTrangGiaoThong does not exist in ref.RoadCondition");
+                await LogInvalidReferenceAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "RoadConditionId", roadConditionId.Value, "Legacy HienTrangGiaoThong does not exist in ref.RoadCondition");
                 roadConditionId = null;
             }
 
@@ -134,14 +134,14 @@ partial class Program
             }
             else if (plantingPurposeId != null && !validPlantingPurposeIds.Contains(plantingPurposeId.Value))
             {
-                await WriteInvalidFkAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "PlantingPurposeId", plantingPurposeId.Value, "Legacy MucDichID does not exist in ref.PlantingPurpose");
+                await LogInvalidReferenceAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "PlantingPurposeId", plantingPurposeId.Value, "Legacy MucDichID does not exist in ref.PlantingPurpose");
                 plantingPurposeId = null;
             }
 
             int? raiVuId = ToNullableInt((object)parcel.RaiVuId);
             if (raiVuId != null && !validRaiVuIds.Contains(raiVuId.Value))
             {
-                await WriteInvalidFkAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "RaiVuId", raiVuId.Value, "Legacy RaiVuID does not exist in ref.RaiVu");
+                await LogInvalidReferenceAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "RaiVuId", raiVuId.Value, "Legacy RaiVuID does not exist in ref.RaiVu");
                 raiVuId = null;
             }
 
@@ -152,7 +152,7 @@ partial class Program
             }
             else if (extensionOfficerId != null && !validExtensionOfficerIds.Contains(extensionOfficerId.Value))
             {
-                await WriteInvalidFkAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "ExtensionOfficerId", extensionOfficerId.Value, "Legacy CanBoNongVuID does not exist in ref.ExtensionOfficer");
+                await LogInvalidReferenceAsync(invalidFkWriter, "core.Parcel", parcelId.Value, "ExtensionOfficerId", extensionOfficerId.Value, "Legacy CanBoNongVuID does not exist in ref.ExtensionOfficer");
                 extensionOfficerId = null;
             }
 

@@ -124,7 +124,7 @@ internal partial class Program
         int migratedProductionPlanCount = 0;
         foreach (var productionPlan in productionPlans)
         {
-            int? seasonId = Toint(productionPlan.VuTrongID);
+            int? seasonId = ToNullableInt(productionPlan.VuTrongID);
             // This check and the season check on CCS analyses consult only the target set, so a
             // season id absent even from the source is logged here, where the detail rows null it
             // without a log entry.
@@ -152,7 +152,7 @@ internal partial class Program
                 IsLocked = EXCLUDED.IsLocked,
                 Status = EXCLUDED.Status,
                 UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';", new { Id = productionPlan.ID, SeasonId = seasonId, PlanDate = productionPlan.NgayKeHoach, StartAt = productionPlan.ThoiGianBatDau, EndAt = productionPlan.ThoiGianKetThuc, AddedBy = productionPlan.AddBy, AddedAt = productionPlan.DateAdd, ModifiedBy = productionPlan.ModifyBy, ModifiedAt = productionPlan.DateModify, IsLocked = Toint((object)productionPlan.KhongChe) == 1, Status = 1 });
+                UpdatedBy = 'DataMigrator-v1';", new { Id = productionPlan.ID, SeasonId = seasonId, PlanDate = productionPlan.NgayKeHoach, StartAt = productionPlan.ThoiGianBatDau, EndAt = productionPlan.ThoiGianKetThuc, AddedBy = productionPlan.AddBy, AddedAt = productionPlan.DateAdd, ModifiedBy = productionPlan.ModifyBy, ModifiedAt = productionPlan.DateModify, IsLocked = ToNullableInt((object)productionPlan.KhongChe) == 1, Status = 1 });
             migratedProductionPlanCount++;
         }
         Console.WriteLine($"Migrated {migratedProductionPlanCount} production plans.");
@@ -180,9 +180,9 @@ internal partial class Program
         {
             foreach (var productionPlan in productionPlanDetails)
             {
-                // Reference columns go through ToReferenceId, while LegacyRegionId below goes through
-                // Toint and is stored without any check.
-                int? seasonId = ToReferenceId(productionPlan.VuTrongID);
+                // Reference columns are checked below, while LegacyRegionId is stored without any
+                // check.
+                int? seasonId = ToNullableInt(productionPlan.VuTrongID);
                 if (seasonId.HasValue && !sourceSeasonIds.Contains(seasonId.Value))
                 {
                     seasonId = null;
@@ -193,7 +193,7 @@ internal partial class Program
                     seasonId = null;
                 }
 
-                int? productionPlanId = ToReferenceId(productionPlan.KeHoachID);
+                int? productionPlanId = ToNullableInt(productionPlan.KeHoachID);
                 if (productionPlanId.HasValue && !sourceProductionPlanIds.Contains(productionPlanId.Value))
                 {
                     productionPlanId = null;
@@ -204,7 +204,7 @@ internal partial class Program
                     productionPlanId = null;
                 }
 
-                int? extensionOfficerId = ToReferenceId(productionPlan.CBDBID);
+                int? extensionOfficerId = ToNullableInt(productionPlan.CBDBID);
                 if (extensionOfficerId.HasValue && !sourceExtensionOfficerIds.Contains(extensionOfficerId.Value))
                 {
                     extensionOfficerId = null;
@@ -215,7 +215,7 @@ internal partial class Program
                     extensionOfficerId = null;
                 }
 
-                int? communeId = ToReferenceId(productionPlan.XaID);
+                int? communeId = ToNullableInt(productionPlan.XaID);
                 if (communeId.HasValue && !sourceCommuneIds.Contains(communeId.Value))
                 {
                     communeId = null;
@@ -240,7 +240,7 @@ internal partial class Program
                     PlannedQuantity = EXCLUDED.PlannedQuantity,
                     Status = EXCLUDED.Status,
                     UpdatedAt = NOW(),
-                    UpdatedBy = 'DataMigrator-v1';", new { Id = productionPlan.ID, SeasonId = seasonId, ProductionPlanId = productionPlanId, LegacyRegionId = Toint(productionPlan.VungNguyenLieuID), ExtensionOfficerId = extensionOfficerId, CommuneId = communeId, TripCount = productionPlan.SoChuyen, PlannedQuantity = productionPlan.SanLuong, Status = 1 }, productionPlanDetailTransaction);
+                    UpdatedBy = 'DataMigrator-v1';", new { Id = productionPlan.ID, SeasonId = seasonId, ProductionPlanId = productionPlanId, LegacyRegionId = ToNullableInt(productionPlan.VungNguyenLieuID), ExtensionOfficerId = extensionOfficerId, CommuneId = communeId, TripCount = productionPlan.SoChuyen, PlannedQuantity = productionPlan.SanLuong, Status = 1 }, productionPlanDetailTransaction);
                 migratedProductionPlanDetailCount++;
                 pendingProductionPlanDetailBatchCount++;
 
@@ -283,7 +283,7 @@ internal partial class Program
         int migratedPlannedCaneVolumeCount = 0;
         foreach (var plannedCaneVolume in plannedCaneVolumes)
         {
-            int? contractId = ToReferenceId(plannedCaneVolume.HopDongID);
+            int? contractId = ToNullableInt(plannedCaneVolume.HopDongID);
             if (contractId.HasValue && !sourceContractIds.Contains(contractId.Value))
             {
                 contractId = null;
@@ -294,7 +294,7 @@ internal partial class Program
                 contractId = null;
             }
 
-            int? communeId = ToReferenceId(plannedCaneVolume.XaID);
+            int? communeId = ToNullableInt(plannedCaneVolume.XaID);
             if (communeId.HasValue && !sourceCommuneIds.Contains(communeId.Value))
             {
                 communeId = null;
@@ -305,7 +305,7 @@ internal partial class Program
                 communeId = null;
             }
 
-            int? fieldStationId = ToReferenceId(plannedCaneVolume.TramID);
+            int? fieldStationId = ToNullableInt(plannedCaneVolume.TramID);
             // Field stations have no source id set, so every id missing from the target is logged,
             // even one that was already dangling in the legacy data.
             if (fieldStationId.HasValue && !validFieldStationIds.Contains(fieldStationId.Value))
@@ -326,7 +326,7 @@ internal partial class Program
                 CaneDate = EXCLUDED.CaneDate,
                 Status = EXCLUDED.Status,
                 UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';", new { Id = plannedCaneVolume.ID, ContractId = contractId, CommuneId = communeId, FieldStationId = fieldStationId, PlannedIntakeQuantity = Toint(plannedCaneVolume.LuongNhapKeHoach), CaneDate = plannedCaneVolume.NgayMia, Status = 1 });
+                UpdatedBy = 'DataMigrator-v1';", new { Id = plannedCaneVolume.ID, ContractId = contractId, CommuneId = communeId, FieldStationId = fieldStationId, PlannedIntakeQuantity = ToNullableInt(plannedCaneVolume.LuongNhapKeHoach), CaneDate = plannedCaneVolume.NgayMia, Status = 1 });
             migratedPlannedCaneVolumeCount++;
         }
         Console.WriteLine($"Migrated {migratedPlannedCaneVolumeCount} planned cane volume rows.");
@@ -346,7 +346,7 @@ internal partial class Program
                 ScaleCode = EXCLUDED.ScaleCode,
                 Status = EXCLUDED.Status,
                 UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';", new { Id = Tolong(caneDay.Id) ?? 0L, CaneDate = caneDay.NgayMia, ScaleCode = Toint(caneDay.MaCan), Status = 1 });
+                UpdatedBy = 'DataMigrator-v1';", new { Id = ToNullableLong(caneDay.Id) ?? 0L, CaneDate = caneDay.NgayMia, ScaleCode = ToNullableInt(caneDay.MaCan), Status = 1 });
             migratedCaneDayCount++;
         }
         Console.WriteLine($"Migrated {migratedCaneDayCount} cane day rows.");
@@ -357,7 +357,7 @@ internal partial class Program
         int migratedVillageYieldForecastCount = 0;
         foreach (var villageYieldForecast in villageYieldForecasts)
         {
-            int? villageId = ToReferenceId(villageYieldForecast.ThonID);
+            int? villageId = ToNullableInt(villageYieldForecast.ThonID);
             if (villageId.HasValue && !sourceVillageIds.Contains(villageId.Value))
             {
                 villageId = null;
@@ -368,7 +368,7 @@ internal partial class Program
                 villageId = null;
             }
 
-            int? seasonId = ToReferenceId(villageYieldForecast.VuTrongID);
+            int? seasonId = ToNullableInt(villageYieldForecast.VuTrongID);
             if (seasonId.HasValue && !sourceSeasonIds.Contains(seasonId.Value))
             {
                 seasonId = null;
@@ -432,7 +432,7 @@ internal partial class Program
                 SpecificGravity = EXCLUDED.SpecificGravity,
                 Status = EXCLUDED.Status,
                 UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';", new { Id = Toint(brixConversion.Id) ?? 0, Brix = brixConversion.Brix, SpecificGravity = brixConversion.g, Status = 1 });
+                UpdatedBy = 'DataMigrator-v1';", new { Id = ToNullableInt(brixConversion.Id) ?? 0, Brix = brixConversion.Brix, SpecificGravity = brixConversion.g, Status = 1 });
             migratedBrixConversionCount++;
         }
         Console.WriteLine($"Migrated {migratedBrixConversionCount} Brix conversion rows.");
@@ -488,7 +488,7 @@ internal partial class Program
                 MinimumDurationMinutes = EXCLUDED.MinimumDurationMinutes,
                 Status = EXCLUDED.Status,
                 UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';", new { Id = Toint(caneTrashRatioConfig.Id) ?? 0, TrashRatio = caneTrashRatioConfig.TyLe, Coefficient = caneTrashRatioConfig.HeSo, ClassificationCoefficient = caneTrashRatioConfig.HeSoPL, TrailerWeight = Toint(caneTrashRatioConfig.TrongLuongKeo), IsCrushingYardAlertEnabled = Toint((object)caneTrashRatioConfig.CanhBaoEpBai) == 1, KValue = Toint(caneTrashRatioConfig.K), McValue = Toint(caneTrashRatioConfig.MC), SampleCollectionTime = caneTrashRatioConfig.TGLayMau, SampleProcessingTime = caneTrashRatioConfig.TGXuLyMau, SampleDropTime = caneTrashRatioConfig.TGXuongMau, HighCcs = caneTrashRatioConfig.CCSCao, LowCcs = caneTrashRatioConfig.CCSThap, TubeNo = Toint(caneTrashRatioConfig.OngDo), IsTtcReset = Toint((object)caneTrashRatioConfig.ReSetTTC) == 1, CaneTruckWeight = Toint(caneTrashRatioConfig.TrongLuongXeMia), MissingTtcReason = caneTrashRatioConfig.KhuyetTTC, MinimumDurationMinutes = Toint(caneTrashRatioConfig.ThoiGianToiThieu), Status = 1 });
+                UpdatedBy = 'DataMigrator-v1';", new { Id = ToNullableInt(caneTrashRatioConfig.Id) ?? 0, TrashRatio = caneTrashRatioConfig.TyLe, Coefficient = caneTrashRatioConfig.HeSo, ClassificationCoefficient = caneTrashRatioConfig.HeSoPL, TrailerWeight = ToNullableInt(caneTrashRatioConfig.TrongLuongKeo), IsCrushingYardAlertEnabled = ToNullableInt((object)caneTrashRatioConfig.CanhBaoEpBai) == 1, KValue = ToNullableInt(caneTrashRatioConfig.K), McValue = ToNullableInt(caneTrashRatioConfig.MC), SampleCollectionTime = caneTrashRatioConfig.TGLayMau, SampleProcessingTime = caneTrashRatioConfig.TGXuLyMau, SampleDropTime = caneTrashRatioConfig.TGXuongMau, HighCcs = caneTrashRatioConfig.CCSCao, LowCcs = caneTrashRatioConfig.CCSThap, TubeNo = ToNullableInt(caneTrashRatioConfig.OngDo), IsTtcReset = ToNullableInt((object)caneTrashRatioConfig.ReSetTTC) == 1, CaneTruckWeight = ToNullableInt(caneTrashRatioConfig.TrongLuongXeMia), MissingTtcReason = caneTrashRatioConfig.KhuyetTTC, MinimumDurationMinutes = ToNullableInt(caneTrashRatioConfig.ThoiGianToiThieu), Status = 1 });
             migratedCaneTrashRatioConfigCount++;
         }
         Console.WriteLine($"Migrated {migratedCaneTrashRatioConfigCount} cane trash ratio config rows.");
@@ -509,7 +509,7 @@ internal partial class Program
             {
                 // Intake references are split into dangling-in-source and missing-in-target, the same
                 // as on the plan details. The season check below logs every miss.
-                int? sugarCaneIntakeId = ToReferenceId(ccsAnalysis.IDMia);
+                int? sugarCaneIntakeId = ToNullableInt(ccsAnalysis.IDMia);
                 if (sugarCaneIntakeId.HasValue && !sourceSugarCaneIntakeIds.Contains(sugarCaneIntakeId.Value))
                 {
                     sugarCaneIntakeId = null;
@@ -520,14 +520,14 @@ internal partial class Program
                     sugarCaneIntakeId = null;
                 }
 
-                int? seasonId = Toint(ccsAnalysis.VuTrongID);
+                int? seasonId = ToNullableInt(ccsAnalysis.VuTrongID);
                 if (seasonId.HasValue && !validSeasonIds.Contains(seasonId.Value))
                 {
                     await LogInvalidReferenceAsync(invalidFkWriter, "quality.CcsAnalysis", ccsAnalysis.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                     seasonId = null;
                 }
 
-                // Tolong widens the id to long for the insert, while the target id sets on this method
+                // ToNullableLong widens the id to long for the insert, while the target id sets on this method
                 // are read as int.
                 await pgsqlConnection.ExecuteAsync(@"INSERT INTO quality.CcsAnalysis
                     (Id, SugarCaneIntakeId, AnalysisCode, CardNo, TrashRatio, Pol, Brix, Ap, GBrix, Purity, Hsdc, Ccs, CValue, PolMeasuredAt, BrixMeasuredAt, SampleDroppedAt, CcsCalculatedAt, AnalystName, IsolationLevel, PolRead, AngleCode, SeasonId, SampleCollectedAt, SampleCollectionCompletedAt, LegacyUserId, LegacyStatus, OriginalBlob, IsFirstPress, HeldAt, ApprovedAt, NotifiedAt, PolA, PolP, PaymentCcs, PaymentBrix, Status, CreatedBy)
@@ -570,7 +570,7 @@ internal partial class Program
                     PaymentBrix = EXCLUDED.PaymentBrix,
                     Status = EXCLUDED.Status,
                     UpdatedAt = NOW(),
-                    UpdatedBy = 'DataMigrator-v1';", new { Id = Tolong(ccsAnalysis.ID) ?? 0L, SugarCaneIntakeId = sugarCaneIntakeId, AnalysisCode = ccsAnalysis.MaSoPhanTichCCS, CardNo = ccsAnalysis.SoThe, TrashRatio = ccsAnalysis.XoMia, Pol = ccsAnalysis.Pol, Brix = ccsAnalysis.Brix, Ap = ccsAnalysis.AP, GBrix = ccsAnalysis.gBrix, Purity = ccsAnalysis.Purity, Hsdc = ccsAnalysis.HSDC, Ccs = ccsAnalysis.CCS, CValue = ccsAnalysis.C, PolMeasuredAt = ccsAnalysis.Gio_Pol, BrixMeasuredAt = ccsAnalysis.Gio_Brix, SampleDroppedAt = ccsAnalysis.NgayGioXuongMau, CcsCalculatedAt = ccsAnalysis.NgayGioCCS, AnalystName = ccsAnalysis.NguoiPhanTich, IsolationLevel = Toint(ccsAnalysis.CachLy), PolRead = ccsAnalysis.PolRead, AngleCode = ccsAnalysis.GocDo, SeasonId = seasonId, SampleCollectedAt = ccsAnalysis.NgayGioLayMau, SampleCollectionCompletedAt = ccsAnalysis.NgayGioKetThucLayMau, LegacyUserId = Toint(ccsAnalysis.UserID), LegacyStatus = Toint(ccsAnalysis.TrangThai), OriginalBlob = ccsAnalysis.Orginal, IsFirstPress = Toint((object)ccsAnalysis.MiaEpDau) == 1, HeldAt = ccsAnalysis.NgayGioGiuLaiCCS, ApprovedAt = ccsAnalysis.NgayGioDuyetCCS, NotifiedAt = ccsAnalysis.NgayGioThongBaoCCS, PolA = ccsAnalysis.PolA, PolP = ccsAnalysis.PolP, PaymentCcs = ccsAnalysis.PolCCS, PaymentBrix = ccsAnalysis.BrixCCS, Status = 1 }, ccsAnalysisTransaction);
+                    UpdatedBy = 'DataMigrator-v1';", new { Id = ToNullableLong(ccsAnalysis.ID) ?? 0L, SugarCaneIntakeId = sugarCaneIntakeId, AnalysisCode = ccsAnalysis.MaSoPhanTichCCS, CardNo = ccsAnalysis.SoThe, TrashRatio = ccsAnalysis.XoMia, Pol = ccsAnalysis.Pol, Brix = ccsAnalysis.Brix, Ap = ccsAnalysis.AP, GBrix = ccsAnalysis.gBrix, Purity = ccsAnalysis.Purity, Hsdc = ccsAnalysis.HSDC, Ccs = ccsAnalysis.CCS, CValue = ccsAnalysis.C, PolMeasuredAt = ccsAnalysis.Gio_Pol, BrixMeasuredAt = ccsAnalysis.Gio_Brix, SampleDroppedAt = ccsAnalysis.NgayGioXuongMau, CcsCalculatedAt = ccsAnalysis.NgayGioCCS, AnalystName = ccsAnalysis.NguoiPhanTich, IsolationLevel = ToNullableInt(ccsAnalysis.CachLy), PolRead = ccsAnalysis.PolRead, AngleCode = ccsAnalysis.GocDo, SeasonId = seasonId, SampleCollectedAt = ccsAnalysis.NgayGioLayMau, SampleCollectionCompletedAt = ccsAnalysis.NgayGioKetThucLayMau, LegacyUserId = ToNullableInt(ccsAnalysis.UserID), LegacyStatus = ToNullableInt(ccsAnalysis.TrangThai), OriginalBlob = ccsAnalysis.Orginal, IsFirstPress = ToNullableInt((object)ccsAnalysis.MiaEpDau) == 1, HeldAt = ccsAnalysis.NgayGioGiuLaiCCS, ApprovedAt = ccsAnalysis.NgayGioDuyetCCS, NotifiedAt = ccsAnalysis.NgayGioThongBaoCCS, PolA = ccsAnalysis.PolA, PolP = ccsAnalysis.PolP, PaymentCcs = ccsAnalysis.PolCCS, PaymentBrix = ccsAnalysis.BrixCCS, Status = 1 }, ccsAnalysisTransaction);
                 migratedCcsAnalysisCount++;
                 pendingCcsAnalysisBatchCount++;
 
@@ -605,16 +605,16 @@ internal partial class Program
         int migratedKcsAcceptanceCount = 0;
         foreach (var kcsAcceptance in kcsAcceptances)
         {
-            // Here Toint is used where the CCS step uses ToReferenceId, and there is no source-set
-            // check, so every intake missing from the target is logged.
-            int? sugarCaneIntakeId = Toint(kcsAcceptance.tbl_NhapMia_ID);
+            // Unlike the CCS step, there is no source-set check here, so every intake missing from
+            // the target is logged.
+            int? sugarCaneIntakeId = ToNullableInt(kcsAcceptance.tbl_NhapMia_ID);
             if (sugarCaneIntakeId.HasValue && !validSugarCaneIntakeIds.Contains(sugarCaneIntakeId.Value))
             {
                 await LogInvalidReferenceAsync(invalidFkWriter, "quality.KcsAcceptance", kcsAcceptance.ID, "SugarCaneIntakeId", sugarCaneIntakeId.Value, "Referenced core.SugarCaneIntake does not exist in target");
                 sugarCaneIntakeId = null;
             }
 
-            int? fieldStationId = ToReferenceId(kcsAcceptance.TramID);
+            int? fieldStationId = ToNullableInt(kcsAcceptance.TramID);
             if (fieldStationId.HasValue && !validFieldStationIds.Contains(fieldStationId.Value))
             {
                 await LogInvalidReferenceAsync(invalidFkWriter, "quality.KcsAcceptance", kcsAcceptance.ID, "FieldStationId", fieldStationId.Value, "Referenced ref.FieldStation does not exist in target");
@@ -647,7 +647,7 @@ internal partial class Program
                 CrushingStatus = EXCLUDED.CrushingStatus,
                 Status = EXCLUDED.Status,
                 UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';", new { Id = kcsAcceptance.ID, SugarCaneIntakeId = sugarCaneIntakeId, Code = kcsAcceptance.MaSo, WeighedAt = kcsAcceptance.NgayQuaCan, FieldStationId = fieldStationId, VehicleNumber = kcsAcceptance.BienSoXe, RawImpurity = kcsAcceptance.TapChatGoc, AdjustedImpurity = kcsAcceptance.TapChatDieuChinh, TrashWeight = kcsAcceptance.TrongLuongMiaXoi, CleanCaneWeight = kcsAcceptance.TrongLuongMiaSach, IntakeShift = kcsAcceptance.CaNhap, LegacySeedVarietyId = Toint(kcsAcceptance.GiongMiaID), LegacyConditionId = Toint(kcsAcceptance.TinhTrang), BurnedAt = kcsAcceptance.ThoiGianChay, IsCrushed = Toint((object)kcsAcceptance.MiaEp) == 1, YardCode = kcsAcceptance.MaSoLuuBai, BaleCount = Toint(kcsAcceptance.SoLuongBanh), LegacyEnteredByUserId = Toint(kcsAcceptance.NguoiNhapID), EnteredAt = kcsAcceptance.ThoiGianNhap, CrushingStatus = kcsAcceptance.TrangThaiEp, Status = 1 });
+                UpdatedBy = 'DataMigrator-v1';", new { Id = kcsAcceptance.ID, SugarCaneIntakeId = sugarCaneIntakeId, Code = kcsAcceptance.MaSo, WeighedAt = kcsAcceptance.NgayQuaCan, FieldStationId = fieldStationId, VehicleNumber = kcsAcceptance.BienSoXe, RawImpurity = kcsAcceptance.TapChatGoc, AdjustedImpurity = kcsAcceptance.TapChatDieuChinh, TrashWeight = kcsAcceptance.TrongLuongMiaXoi, CleanCaneWeight = kcsAcceptance.TrongLuongMiaSach, IntakeShift = kcsAcceptance.CaNhap, LegacySeedVarietyId = ToNullableInt(kcsAcceptance.GiongMiaID), LegacyConditionId = ToNullableInt(kcsAcceptance.TinhTrang), BurnedAt = kcsAcceptance.ThoiGianChay, IsCrushed = ToNullableInt((object)kcsAcceptance.MiaEp) == 1, YardCode = kcsAcceptance.MaSoLuuBai, BaleCount = ToNullableInt(kcsAcceptance.SoLuongBanh), LegacyEnteredByUserId = ToNullableInt(kcsAcceptance.NguoiNhapID), EnteredAt = kcsAcceptance.ThoiGianNhap, CrushingStatus = kcsAcceptance.TrangThaiEp, Status = 1 });
             migratedKcsAcceptanceCount++;
         }
         Console.WriteLine($"Migrated {migratedKcsAcceptanceCount} KCS acceptance rows.");
@@ -662,21 +662,21 @@ internal partial class Program
         int migratedKcsCrushingCount = 0;
         foreach (var kcsCrushing in kcsCrushings)
         {
-            int? kcsAcceptanceId = Toint(kcsCrushing.KCS_NghiemThuMia_ID);
+            int? kcsAcceptanceId = ToNullableInt(kcsCrushing.KCS_NghiemThuMia_ID);
             if (kcsAcceptanceId.HasValue && !validKcsAcceptanceIds.Contains(kcsAcceptanceId.Value))
             {
                 await LogInvalidReferenceAsync(invalidFkWriter, "quality.KcsCrushing", kcsCrushing.ID, "KcsAcceptanceId", kcsAcceptanceId.Value, "Referenced quality.KcsAcceptance does not exist in target");
                 kcsAcceptanceId = null;
             }
 
-            int? caneConditionId = Toint(kcsCrushing.TinhTrangMiaEpID);
+            int? caneConditionId = ToNullableInt(kcsCrushing.TinhTrangMiaEpID);
             if (caneConditionId.HasValue && !validKcsCaneConditionIds.Contains(caneConditionId.Value))
             {
                 await LogInvalidReferenceAsync(invalidFkWriter, "quality.KcsCrushing", kcsCrushing.ID, "CaneConditionId", caneConditionId.Value, "Referenced quality.KcsCaneCondition does not exist in target");
                 caneConditionId = null;
             }
 
-            int? fieldStationId = ToReferenceId(kcsCrushing.TramID);
+            int? fieldStationId = ToNullableInt(kcsCrushing.TramID);
             if (fieldStationId.HasValue && !validFieldStationIds.Contains(fieldStationId.Value))
             {
                 await LogInvalidReferenceAsync(invalidFkWriter, "quality.KcsCrushing", kcsCrushing.ID, "FieldStationId", fieldStationId.Value, "Referenced ref.FieldStation does not exist in target");
@@ -705,7 +705,7 @@ internal partial class Program
                 VehicleNumber = EXCLUDED.VehicleNumber,
                 Status = EXCLUDED.Status,
                 UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';", new { Id = kcsCrushing.ID, KcsAcceptanceId = kcsAcceptanceId, CaneConditionId = caneConditionId, CrushingAt = kcsCrushing.ThoiGianEp, CrushingShift = kcsCrushing.CaEp, LegacyMillWorkerUserId = Toint(kcsCrushing.NhanVienXuongMiaID), CreatedDate = kcsCrushing.CreatedDate, RawImpurity = kcsCrushing.TapChatGoc, AdjustedImpurity = kcsCrushing.TapChatDieuChinh, EnteredAt = kcsCrushing.ThoiGianNhap, CaneStatusText = kcsCrushing.TrangThaiMiaEp, IntakeShift = kcsCrushing.CaNhap, Code = kcsCrushing.MaSo, WeighedAt = kcsCrushing.NgayQuaCan, FieldStationId = fieldStationId, VehicleNumber = kcsCrushing.BienSoXe, Status = 1 });
+                UpdatedBy = 'DataMigrator-v1';", new { Id = kcsCrushing.ID, KcsAcceptanceId = kcsAcceptanceId, CaneConditionId = caneConditionId, CrushingAt = kcsCrushing.ThoiGianEp, CrushingShift = kcsCrushing.CaEp, LegacyMillWorkerUserId = ToNullableInt(kcsCrushing.NhanVienXuongMiaID), CreatedDate = kcsCrushing.CreatedDate, RawImpurity = kcsCrushing.TapChatGoc, AdjustedImpurity = kcsCrushing.TapChatDieuChinh, EnteredAt = kcsCrushing.ThoiGianNhap, CaneStatusText = kcsCrushing.TrangThaiMiaEp, IntakeShift = kcsCrushing.CaNhap, Code = kcsCrushing.MaSo, WeighedAt = kcsCrushing.NgayQuaCan, FieldStationId = fieldStationId, VehicleNumber = kcsCrushing.BienSoXe, Status = 1 });
             migratedKcsCrushingCount++;
         }
         Console.WriteLine($"Migrated {migratedKcsCrushingCount} KCS crushing rows.");
@@ -719,7 +719,7 @@ internal partial class Program
         int migratedKcsAnalysisResultCount = 0;
         foreach (var kcsAnalysisResult in kcsAnalysisResults)
         {
-            int? kcsCrushingId = Toint(kcsAnalysisResult.KCS_EpMia_ID);
+            int? kcsCrushingId = ToNullableInt(kcsAnalysisResult.KCS_EpMia_ID);
             if (kcsCrushingId.HasValue && !validKcsCrushingIds.Contains(kcsCrushingId.Value))
             {
                 await LogInvalidReferenceAsync(invalidFkWriter, "quality.KcsAnalysisResult", kcsAnalysisResult.ID, "KcsCrushingId", kcsCrushingId.Value, "Referenced quality.KcsCrushing does not exist in target");
@@ -744,7 +744,7 @@ internal partial class Program
                 LegacyAnalystUserId = EXCLUDED.LegacyAnalystUserId,
                 Status = EXCLUDED.Status,
                 UpdatedAt = NOW(),
-                UpdatedBy = 'DataMigrator-v1';", new { Id = kcsAnalysisResult.ID, KcsCrushingId = kcsCrushingId, Pol = kcsAnalysisResult.Pol, Brix = kcsAnalysisResult.Brix, ScaleCode = kcsAnalysisResult.Scale, Pe = kcsAnalysisResult.PE, Tc = kcsAnalysisResult.TC, FValue = kcsAnalysisResult.F, Ccs = kcsAnalysisResult.CCS, AnalysedAt = kcsAnalysisResult.NgayGioPhanTich, AnalysisShift = kcsAnalysisResult.CaPhanTich, LegacyAnalystUserId = Toint(kcsAnalysisResult.NguoiPhanTich), Status = 1 });
+                UpdatedBy = 'DataMigrator-v1';", new { Id = kcsAnalysisResult.ID, KcsCrushingId = kcsCrushingId, Pol = kcsAnalysisResult.Pol, Brix = kcsAnalysisResult.Brix, ScaleCode = kcsAnalysisResult.Scale, Pe = kcsAnalysisResult.PE, Tc = kcsAnalysisResult.TC, FValue = kcsAnalysisResult.F, Ccs = kcsAnalysisResult.CCS, AnalysedAt = kcsAnalysisResult.NgayGioPhanTich, AnalysisShift = kcsAnalysisResult.CaPhanTich, LegacyAnalystUserId = ToNullableInt(kcsAnalysisResult.NguoiPhanTich), Status = 1 });
             migratedKcsAnalysisResultCount++;
         }
         Console.WriteLine($"Migrated {migratedKcsAnalysisResultCount} KCS analysis result rows.");

@@ -65,17 +65,8 @@ internal partial class Program
     /// Writes one tab-separated line of the invalid-reference report: target table, legacy row
     /// id, column, offending value and reason.
     /// </summary>
-    internal static Task WriteInvalidFkAsync(StreamWriter writer, string tableName, object legacyId, string columnName, object value, string reason) =>
-        writer.WriteLineAsync(string.Join("\t", tableName, Convert.ToString(legacyId, CultureInfo.InvariantCulture), columnName, Convert.ToString(value, CultureInfo.InvariantCulture), reason));
-
-    internal static Task WritePolicyExceptionLineAsync(StreamWriter writer, string tableName, object legacyId, string columnName, object value, string reason) =>
-        WriteInvalidFkAsync(writer, tableName, legacyId, columnName, value, reason);
-
     internal static Task LogInvalidReferenceAsync(StreamWriter writer, string tableName, object legacyId, string columnName, object value, string reason) =>
-        WriteInvalidFkAsync(writer, tableName, legacyId, columnName, value, reason);
-
-    internal static Task LogInvalidFk(StreamWriter writer, string tableName, object legacyId, string columnName, object value, string reason) =>
-        WriteInvalidFkAsync(writer, tableName, legacyId, columnName, value, reason);
+        writer.WriteLineAsync(string.Join("\t", tableName, Convert.ToString(legacyId, CultureInfo.InvariantCulture), columnName, Convert.ToString(value, CultureInfo.InvariantCulture), reason));
 
     /// <summary>
     /// Null and DBNull give null; any other value is converted, so a bit flag gives 0 or 1.
@@ -83,13 +74,7 @@ internal partial class Program
     internal static int? ToNullableInt(object value) =>
         value is null or DBNull ? null : Convert.ToInt32(value, CultureInfo.InvariantCulture);
 
-    internal static int? Toint(object value) => ToNullableInt(value);
-
-    internal static int? ToReferenceId(object value) => ToNullableInt(value);
-
-    internal static int? ToNullableForeignKey(object value) => ToNullableInt(value);
-
-    internal static long? Tolong(object value) =>
+    internal static long? ToNullableLong(object value) =>
         value is null or DBNull ? null : Convert.ToInt64(value, CultureInfo.InvariantCulture);
 
     /// <summary>
