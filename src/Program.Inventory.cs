@@ -312,7 +312,7 @@ partial class Program
         ORDER BY ID", buffered: false);
 
         // Track issue ID -> resolved material ID, needed later to build receipt lookups.
-        var oldIdToNewIdMap = new Dictionary<int, int?>();
+        var materialIdByIssueId = new Dictionary<int, int?>();
 
         int issuesMigrated = 0;
         int batchCount = 0;
@@ -469,7 +469,7 @@ partial class Program
                 // the issue as migrated.
                 int? issueId = ToNullableInt((object)row.ID);
                 if (issueId.HasValue)
-                    oldIdToNewIdMap[issueId.Value] = materialId;
+                    materialIdByIssueId[issueId.Value] = materialId;
 
                 issuesMigrated++;
                 batchCount++;
@@ -503,7 +503,7 @@ partial class Program
         Console.WriteLine($"Migrated {issuesMigrated} material issues.");
 
         // pre-load IDs to check for invalid foreign keys before insert
-        var migratedMaterialIssueIds = oldIdToNewIdMap.Keys.ToHashSet();
+        var migratedMaterialIssueIds = materialIdByIssueId.Keys.ToHashSet();
         // Loaded only after the issue reader has been fully consumed, because mssqlConnection was
         // busy until then.
         var existingXuatVatTuIds = (await mssqlConnection.QueryAsync<int>("SELECT ID FROM tbl_XuatVatTu")).ToHashSet();
@@ -556,12 +556,12 @@ partial class Program
                     materialIssueId = null;
                 }
 
-                int? legacyMaterialIssueRefId = null;
+                int? materialId = null;
                 // The map value is the material ID resolved for that issue. A receipt therefore takes
                 // its MaterialId from its issue. It stays null when the issue reference was cleared or
                 // the issue had no mapped material.
-                if (materialIssueId.HasValue && oldIdToNewIdMap.TryGetValue(materialIssueId.Value, out var legacyIdRefId))
-                    legacyMaterialIssueRefId = legacyIdRefId;
+                if (materialIssueId.HasValue && materialIdByIssueId.TryGetValue(materialIssueId.Value, out var issueMaterialId))
+                    materialId = issueMaterialId;
 
                 int? seasonId = ToNullableInt((object)row.VuTrongID);
                 if (seasonId.HasValue && !existingSeasonIds.Contains(seasonId.Value))
@@ -638,7 +638,7 @@ partial class Program
                         row.ID,
                         ContractId = contractId,
                         MaterialIssueId = materialIssueId,
-                        MaterialId = legacyMaterialIssueRefId,
+                        MaterialId = materialId,
                         ReceiptDate = row.NgayNhan,
                         Quantity = row.SoLuong,
                         ActualQuantity = row.SoLuongThuc,

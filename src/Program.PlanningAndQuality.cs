@@ -178,51 +178,51 @@ internal partial class Program
         NpgsqlTransaction productionPlanDetailTransaction = await pgsqlConnection.BeginTransactionAsync();
         try
         {
-            foreach (var productionPlan in productionPlanDetails)
+            foreach (var productionPlanDetail in productionPlanDetails)
             {
                 // Reference columns are checked below, while LegacyRegionId is stored without any
                 // check.
-                int? seasonId = ToNullableInt(productionPlan.VuTrongID);
+                int? seasonId = ToNullableInt(productionPlanDetail.VuTrongID);
                 if (seasonId.HasValue && !sourceSeasonIds.Contains(seasonId.Value))
                 {
                     seasonId = null;
                 }
                 else if (seasonId.HasValue && !validSeasonIds.Contains(seasonId.Value))
                 {
-                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlanDetail.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                     seasonId = null;
                 }
 
-                int? productionPlanId = ToNullableInt(productionPlan.KeHoachID);
+                int? productionPlanId = ToNullableInt(productionPlanDetail.KeHoachID);
                 if (productionPlanId.HasValue && !sourceProductionPlanIds.Contains(productionPlanId.Value))
                 {
                     productionPlanId = null;
                 }
                 else if (productionPlanId.HasValue && !validProductionPlanIds.Contains(productionPlanId.Value))
                 {
-                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "ProductionPlanId", productionPlanId.Value, "Referenced planning.ProductionPlan does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlanDetail.ID, "ProductionPlanId", productionPlanId.Value, "Referenced planning.ProductionPlan does not exist in target");
                     productionPlanId = null;
                 }
 
-                int? extensionOfficerId = ToNullableInt(productionPlan.CBDBID);
+                int? extensionOfficerId = ToNullableInt(productionPlanDetail.CBDBID);
                 if (extensionOfficerId.HasValue && !sourceExtensionOfficerIds.Contains(extensionOfficerId.Value))
                 {
                     extensionOfficerId = null;
                 }
                 else if (extensionOfficerId.HasValue && !validExtensionOfficerIds.Contains(extensionOfficerId.Value))
                 {
-                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlanDetail.ID, "ExtensionOfficerId", extensionOfficerId.Value, "Referenced ref.ExtensionOfficer does not exist in target");
                     extensionOfficerId = null;
                 }
 
-                int? communeId = ToNullableInt(productionPlan.XaID);
+                int? communeId = ToNullableInt(productionPlanDetail.XaID);
                 if (communeId.HasValue && !sourceCommuneIds.Contains(communeId.Value))
                 {
                     communeId = null;
                 }
                 else if (communeId.HasValue && !validCommuneIds.Contains(communeId.Value))
                 {
-                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlan.ID, "CommuneId", communeId.Value, "Referenced ref.Commune does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "planning.ProductionPlanDetail", productionPlanDetail.ID, "CommuneId", communeId.Value, "Referenced ref.Commune does not exist in target");
                     communeId = null;
                 }
 
@@ -240,7 +240,7 @@ internal partial class Program
                     PlannedQuantity = EXCLUDED.PlannedQuantity,
                     Status = EXCLUDED.Status,
                     UpdatedAt = NOW(),
-                    UpdatedBy = 'DataMigrator-v1';", new { Id = productionPlan.ID, SeasonId = seasonId, ProductionPlanId = productionPlanId, LegacyRegionId = ToNullableInt(productionPlan.VungNguyenLieuID), ExtensionOfficerId = extensionOfficerId, CommuneId = communeId, TripCount = productionPlan.SoChuyen, PlannedQuantity = productionPlan.SanLuong, Status = 1 }, productionPlanDetailTransaction);
+                    UpdatedBy = 'DataMigrator-v1';", new { Id = productionPlanDetail.ID, SeasonId = seasonId, ProductionPlanId = productionPlanId, LegacyRegionId = ToNullableInt(productionPlanDetail.VungNguyenLieuID), ExtensionOfficerId = extensionOfficerId, CommuneId = communeId, TripCount = productionPlanDetail.SoChuyen, PlannedQuantity = productionPlanDetail.SanLuong, Status = 1 }, productionPlanDetailTransaction);
                 migratedProductionPlanDetailCount++;
                 pendingProductionPlanDetailBatchCount++;
 
