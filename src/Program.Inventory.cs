@@ -316,7 +316,7 @@ partial class Program
 
         int issuesMigrated = 0;
         int batchCount = 0;
-        int BatchSize = 10_000;
+        const int BatchSize = 10_000;
         // Rows are committed in transactions of BatchSize (10,000). If a row fails, only the open
         // batch rolls back and earlier batches stay committed. Because every insert is an upsert
         // on Id, a rerun rewrites those committed rows instead of failing on duplicates.
@@ -475,7 +475,7 @@ partial class Program
                 batchCount++;
                 // Progress is keyed to the running total rather than batchCount, so it keeps counting
                 // across batch resets.
-                if (issuesMigrated % 10_000 == 0)
+                if (issuesMigrated % BatchSize == 0)
                     Console.WriteLine($"  Material issue progress: {issuesMigrated:N0} rows migrated...");
 
                 // Commit, then dispose, then begin, in that order: Npgsql allows only one transaction
@@ -670,7 +670,7 @@ partial class Program
 
                 receiptsMigrated++;
                 batchCount++;
-                if (receiptsMigrated % 10_000 == 0)
+                if (receiptsMigrated % BatchSize == 0)
                     Console.WriteLine($"  Material receipt progress: {receiptsMigrated:N0} rows migrated...");
 
                 // Same batch rollover as for issues; batchCount was reset to 0 before this loop.

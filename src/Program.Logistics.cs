@@ -254,7 +254,7 @@ internal partial class Program
                 pendingTransportRateBatchCount++;
 
                 // Progress is based on the running total, not the batch counter.
-                if (migratedTransportRateCount % 10000 == 0)
+                if (migratedTransportRateCount % transportRateBatchSize == 0)
                 {
                     Console.WriteLine($"  Transport rate progress: {migratedTransportRateCount:N0} rows migrated...");
                 }
@@ -724,7 +724,7 @@ internal partial class Program
                 migratedTransportAdvanceCount++;
                 pendingTransportAdvanceBatchCount++;
 
-                if (migratedTransportAdvanceCount % 10000 == 0)
+                if (migratedTransportAdvanceCount % transportAdvanceBatchSize == 0)
                 {
                     Console.WriteLine($"  Transport advance progress: {migratedTransportAdvanceCount:N0} rows migrated...");
                 }

@@ -171,7 +171,7 @@ internal partial class Program
         int migratedProductionPlanDetailCount = 0;
         // Rows are committed every 10,000. A failure rolls back only the open batch. Earlier
         // batches stay committed, and the upsert lets a rerun pass over them.
-        int productionPlanDetailBatchSize = 10000;
+        const int productionPlanDetailBatchSize = 10000;
         int pendingProductionPlanDetailBatchCount = 0;
         // Every insert below passes this transaction. Npgsql rejects a command on a connection
         // with an open transaction unless it is given that transaction.
@@ -244,9 +244,8 @@ internal partial class Program
                 migratedProductionPlanDetailCount++;
                 pendingProductionPlanDetailBatchCount++;
 
-                // The cast to decimal does not change the result. With 25,000 rows, progress prints at
-                // 10,000 and 20,000.
-                if ((migratedProductionPlanDetailCount % (decimal)10000) == 0)
+                // With 25,000 rows, progress prints at 10,000 and 20,000.
+                if (migratedProductionPlanDetailCount % productionPlanDetailBatchSize == 0)
                 {
                     Console.WriteLine($"  Production plan detail progress: {migratedProductionPlanDetailCount:N0} rows migrated...");
                 }
@@ -500,7 +499,7 @@ internal partial class Program
         FROM tbl_CCS
         ORDER BY ID", buffered: false);
         int migratedCcsAnalysisCount = 0;
-        int ccsAnalysisBatchSize = 10000;
+        const int ccsAnalysisBatchSize = 10000;
         int pendingCcsAnalysisBatchCount = 0;
         NpgsqlTransaction ccsAnalysisTransaction = await pgsqlConnection.BeginTransactionAsync();
         try
@@ -574,7 +573,7 @@ internal partial class Program
                 migratedCcsAnalysisCount++;
                 pendingCcsAnalysisBatchCount++;
 
-                if ((migratedCcsAnalysisCount % (decimal)10000) == 0)
+                if (migratedCcsAnalysisCount % ccsAnalysisBatchSize == 0)
                 {
                     Console.WriteLine($"  CCS analysis progress: {migratedCcsAnalysisCount:N0} rows migrated...");
                 }
