@@ -1,19 +1,11 @@
 using System;
-using System.Data;
 using System.Data.SqlClient;
-using System.Diagnostics.Metrics;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using Dapper;
 using Microsoft.Extensions.Configuration;
 using Npgsql;
-
-using ApiHttpClient = System.Net.Http.HttpClient;
 
 internal partial class Program
 {
