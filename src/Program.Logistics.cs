@@ -591,7 +591,7 @@ internal partial class Program
         FROM tbl_VatTuVanChuyen");
 
         int migratedTransportMaterialCount = 0;
-        foreach (var vmat in transportMaterials)
+        foreach (var transportMaterial in transportMaterials)
         {
             const string query = @"INSERT INTO logistics.TransportMaterial
                 (Id, Code, Name, Unit, Notes, IsCashItem, Status, CreatedBy)
@@ -609,12 +609,12 @@ internal partial class Program
 
             var param = new
             {
-                Id = vmat.ID,
-                Code = vmat.MaVatTu,
-                Name = vmat.Ten,
-                Unit = vmat.DonViTinh,
-                Notes = vmat.GhiChu,
-                IsCashItem = ToNullableInt((object)vmat.TienMat) == 1,
+                Id = transportMaterial.ID,
+                Code = transportMaterial.MaVatTu,
+                Name = transportMaterial.Ten,
+                Unit = transportMaterial.DonViTinh,
+                Notes = transportMaterial.GhiChu,
+                IsCashItem = ToNullableInt((object)transportMaterial.TienMat) == 1,
                 Status = 1
             };
 
@@ -642,9 +642,9 @@ internal partial class Program
 
         try
         {
-            foreach (var vma in transportAdvances)
+            foreach (var transportAdvance in transportAdvances)
             {
-                int? transportContractId = ToNullableInt((object)vma.HopDongVanChuyenID);
+                int? transportContractId = ToNullableInt((object)transportAdvance.HopDongVanChuyenID);
                 // A silent clear for contracts unknown to the source, the same as for vehicles.
                 if (transportContractId is not null && !sourceTransportContractIds.Contains(transportContractId.Value))
                 {
@@ -653,28 +653,28 @@ internal partial class Program
 
                 if (transportContractId is not null && !validTransportContractIds.Contains(transportContractId.Value))
                 {
-                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)transportAdvance.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
                     transportContractId = null;
                 }
 
-                int? vehicleId = ToNullableInt((object)vma.XeID);
+                int? vehicleId = ToNullableInt((object)transportAdvance.XeID);
                 if (vehicleId is not null && !validVehicleIds.Contains(vehicleId.Value))
                 {
-                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)transportAdvance.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
                     vehicleId = null;
                 }
 
-                int? transportMaterialId = ToNullableInt((object)vma.VatTuID);
+                int? transportMaterialId = ToNullableInt((object)transportAdvance.VatTuID);
                 if (transportMaterialId is not null && !validTransportMaterialIds.Contains(transportMaterialId.Value))
                 {
-                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "TransportMaterialId", transportMaterialId.Value, "Referenced logistics.TransportMaterial does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)transportAdvance.ID, "TransportMaterialId", transportMaterialId.Value, "Referenced logistics.TransportMaterial does not exist in target");
                     transportMaterialId = null;
                 }
 
-                int? seasonId = ToNullableInt((object)vma.VuTrongID);
+                int? seasonId = ToNullableInt((object)transportAdvance.VuTrongID);
                 if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
                 {
-                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)vma.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                    await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvance", (object)transportAdvance.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                     seasonId = null;
                 }
 
@@ -703,21 +703,21 @@ internal partial class Program
                 // A legacy Status of null falls back to 1. Any other value is copied as it is.
                 var param = new
                 {
-                    Id = vma.ID,
+                    Id = transportAdvance.ID,
                     TransportContractId = transportContractId,
                     VehicleId = vehicleId,
                     TransportMaterialId = transportMaterialId,
                     SeasonId = seasonId,
-                    Quantity = vma.SoLuong,
-                    UnitPrice = vma.DonGia,
-                    Amount = vma.SoTien,
-                    AdvanceDate = vma.NgayUng,
-                    VoucherNo = vma.SoChungTu,
-                    IsSettled = ToNullableInt((object)vma.DaThanhToan) == 1,
-                    Description = vma.GhiChu,
-                    LegacyInternalLocationId = ToNullableInt((object)vma.NoiTamUngVatTuID),
-                    AmountInWords = vma.BangChu,
-                    Status = ToNullableInt((object)vma.Status) ?? 1
+                    Quantity = transportAdvance.SoLuong,
+                    UnitPrice = transportAdvance.DonGia,
+                    Amount = transportAdvance.SoTien,
+                    AdvanceDate = transportAdvance.NgayUng,
+                    VoucherNo = transportAdvance.SoChungTu,
+                    IsSettled = ToNullableInt((object)transportAdvance.DaThanhToan) == 1,
+                    Description = transportAdvance.GhiChu,
+                    LegacyInternalLocationId = ToNullableInt((object)transportAdvance.NoiTamUngVatTuID),
+                    AmountInWords = transportAdvance.BangChu,
+                    Status = ToNullableInt((object)transportAdvance.Status) ?? 1
                 };
 
                 await pgsqlConnection.ExecuteAsync(query, param, transaction: transportAdvanceTransaction);
@@ -963,26 +963,26 @@ internal partial class Program
         FROM tbl_HoanUngVanChuyen");
 
         int migratedTransportAdvanceReturnCount = 0;
-        foreach (var adv in transportAdvanceReturns)
+        foreach (var advanceReturn in transportAdvanceReturns)
         {
-            int? transportContractId = ToNullableInt((object)adv.HopDongVanChuyenID);
+            int? transportContractId = ToNullableInt((object)advanceReturn.HopDongVanChuyenID);
             if (transportContractId is not null && !validTransportContractIds.Contains(transportContractId.Value))
             {
-                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)adv.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)advanceReturn.ID, "TransportContractId", transportContractId.Value, "Referenced logistics.TransportContract does not exist in target");
                 transportContractId = null;
             }
 
-            int? vehicleId = ToNullableInt((object)adv.XeID);
+            int? vehicleId = ToNullableInt((object)advanceReturn.XeID);
             if (vehicleId is not null && !validVehicleIds.Contains(vehicleId.Value))
             {
-                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)adv.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)advanceReturn.ID, "VehicleId", vehicleId.Value, "Referenced logistics.Vehicle does not exist in target");
                 vehicleId = null;
             }
 
-            int? seasonId = ToNullableInt((object)adv.VuTrongID);
+            int? seasonId = ToNullableInt((object)advanceReturn.VuTrongID);
             if (seasonId is not null && !validSeasonIds.Contains(seasonId.Value))
             {
-                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)adv.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
+                await LogInvalidReferenceAsync(invalidFkWriter, "logistics.TransportAdvanceReturn", (object)advanceReturn.ID, "SeasonId", seasonId.Value, "Referenced ref.Season does not exist in target");
                 seasonId = null;
             }
 
@@ -1005,15 +1005,15 @@ internal partial class Program
             // Status falls back to 1 only when the legacy value is null.
             var param = new
             {
-                Id = adv.ID,
+                Id = advanceReturn.ID,
                 TransportContractId = transportContractId,
                 VehicleId = vehicleId,
                 SeasonId = seasonId,
-                Amount = adv.SoTien,
-                ReceivedDate = adv.NgayNhap,
-                VoucherNo = adv.SoChungTu,
-                Description = adv.GhiChu,
-                Status = ToNullableInt((object)adv.Status) ?? 1
+                Amount = advanceReturn.SoTien,
+                ReceivedDate = advanceReturn.NgayNhap,
+                VoucherNo = advanceReturn.SoChungTu,
+                Description = advanceReturn.GhiChu,
+                Status = ToNullableInt((object)advanceReturn.Status) ?? 1
             };
 
             await pgsqlConnection.ExecuteAsync(query, param);
