@@ -14,7 +14,7 @@ internal partial class Program
     /// references against ID sets read back from the target after the earlier stages finish, so
     /// reordering the stages changes which references survive.
     /// </summary>
-    internal static async Task MigrateAsync(NpgsqlConnection pgsqlConnection, SqlConnection mssqlConnection, StreamWriter invalidFkWriter)
+    internal static async Task MigrateLogisticsAsync(NpgsqlConnection pgsqlConnection, SqlConnection mssqlConnection, StreamWriter invalidFkWriter)
     {
         // Pre-fetch valid reference IDs
         var validVillageIds = (await pgsqlConnection.QueryAsync<int>("SELECT Id FROM ref.Village")).ToHashSet();

@@ -9,7 +9,7 @@ partial class Program
     /// were written and how many were left out. If any insert throws, the transaction is disposed
     /// without a commit, so no parcel from this run is kept.
     /// </summary>
-    internal static async Task<(int ParcelCount, int SkippedParcelCount)> MigrateParcels(NpgsqlConnection pgsqlConnection, SqlConnection mssqlConnection, StreamWriter invalidFkWriter)
+    internal static async Task<(int ParcelCount, int SkippedParcelCount)> MigrateParcelsAsync(NpgsqlConnection pgsqlConnection, SqlConnection mssqlConnection, StreamWriter invalidFkWriter)
     {
         Console.WriteLine("Migrating Parcels...");
         // Legacy contract IDs separate two cases: a parcel whose contract is missing even in the

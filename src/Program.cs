@@ -27,9 +27,9 @@ internal partial class Program
         await pgsqlConnection.OpenAsync();
         await using var invalidFkWriter = new StreamWriter(configuration["InvalidReferenceReportPath"]!);
 
-        await MigrateAsync(pgsqlConnection, mssqlConnection, invalidFkWriter);
+        await MigrateLogisticsAsync(pgsqlConnection, mssqlConnection, invalidFkWriter);
         await MigratePlanningAndQualityAsync(pgsqlConnection, mssqlConnection, invalidFkWriter);
-        var (parcelCount, skippedParcelCount) = await MigrateParcels(pgsqlConnection, mssqlConnection, invalidFkWriter);
+        var (parcelCount, skippedParcelCount) = await MigrateParcelsAsync(pgsqlConnection, mssqlConnection, invalidFkWriter);
         Console.WriteLine($"Migrated {parcelCount} parcels, skipped {skippedParcelCount}.");
         await MigrateInventoryAsync(mssqlConnection, pgsqlConnection, invalidFkWriter);
 

@@ -28,7 +28,7 @@ public class RuleTests
             new { ID = 2, HopDongID = 1, NguyenNhanphecanh = (string?)" ", NoteModify = (string?)" x" },
             new { ID = 3, HopDongID = 1, NguyenNhanphecanh = (string?)null, NoteModify = (string?)"  " });
 
-        await Program.MigrateParcels(run.Target, run.Legacy, run.Report);
+        await Program.MigrateParcelsAsync(run.Target, run.Legacy, run.Report);
 
         Assert.Equal(new[] { "Flood", " x", null }, await run.Target.QueryAsync<string?>("SELECT Note FROM core.Parcel ORDER BY Id"));
     }

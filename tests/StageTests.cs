@@ -29,7 +29,7 @@ public class StageTests
             new { ID = 82, HopDongVanChuyenID = (int?)null, VuTrongID = 12, DotThanhToanID = (int?)null },
             new { ID = 83, HopDongVanChuyenID = (int?)null, VuTrongID = 12, DotThanhToanID = (int?)9 });
 
-        await Program.MigrateAsync(run.Target, run.Legacy, run.Report);
+        await Program.MigrateLogisticsAsync(run.Target, run.Legacy, run.Report);
 
         Assert.Equal(
             new[] { (1, (int?)5, (int?)50, (int?)500), (2, null, null, null) },
@@ -117,7 +117,7 @@ public class StageTests
             new { ID = 4, HopDongID = 77, TramNongVuID = 3, CanBoNongVuID = 9 },
             new { ID = 0, HopDongID = 1, TramNongVuID = 3, CanBoNongVuID = 9 });
 
-        var counts = await Program.MigrateParcels(run.Target, run.Legacy, run.Report);
+        var counts = await Program.MigrateParcelsAsync(run.Target, run.Legacy, run.Report);
 
         Assert.Equal((2, 3), counts);
         Assert.Equal(
