@@ -526,8 +526,8 @@ internal partial class Program
                     seasonId = null;
                 }
 
-                // ToNullableLong widens the id to long for the insert, while the target id sets on this method
-                // are read as int.
+                // ToNullableLong widens the id to long for the insert, while the target id sets on
+                // this method are read as int.
                 await pgsqlConnection.ExecuteAsync(@"INSERT INTO quality.CcsAnalysis
                     (Id, SugarCaneIntakeId, AnalysisCode, CardNo, TrashRatio, Pol, Brix, Ap, GBrix, Purity, Hsdc, Ccs, CValue, PolMeasuredAt, BrixMeasuredAt, SampleDroppedAt, CcsCalculatedAt, AnalystName, IsolationLevel, PolRead, AngleCode, SeasonId, SampleCollectedAt, SampleCollectionCompletedAt, LegacyUserId, LegacyStatus, OriginalBlob, IsFirstPress, HeldAt, ApprovedAt, NotifiedAt, PolA, PolP, PaymentCcs, PaymentBrix, Status, CreatedBy)
                   VALUES
